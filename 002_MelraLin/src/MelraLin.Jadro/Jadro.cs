@@ -1,0 +1,5 @@
+using MelraLin.Jadro;
+namespace MelraLin.Okna;
+
+/// <summary>Stav nahrávací lišty.</summary>
+public enum StavListy { Klid, Diktuje, Prepisuje, Nahrava, Pauza }
