@@ -159,7 +159,7 @@ public sealed class ServerKlient : IServerOdesilani
             HttpStatusCode.OK => VysledekVolani.Ok,
             HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden
                 => VysledekVolani.NeplatnyKod,
-            _ when Predplatne.Je402(k) => VysledekVolani.VanConec,
+            _ when Predplatne.Je402(k) => VysledekVolani.PredplatneNeaktivni,
             _ => VysledekVolani.Chyba
         };
 
@@ -368,6 +368,50 @@ public sealed class ServerKlient : IServerOdesilani
         r.Content.Headers.ContentType = new MediaTypeHeaderValue("audio/mp4");
         var (s, _) = await Posli(r, TimeSpan.FromMinutes(10), ct);
         return (int?)s ?? 0;
+    }
+
+    /// <summary>Vyčištěný zvuk videa na server; bez souboru jen zjistí stav
+    /// (410 = hotovo, 200 = poslat). Vrací status (0 = nedostupný).</summary>
+    public async Task<int> ZvukVidea(string id, string? soubor, CancellationToken ct = default)
+    {
+        using (MelraLin.Jadro.OrgNahravky.Pro(MelraLin.Jadro.OrgNahravky.Video(id)))
+        {
+            await using var f = soubor != null ? File.OpenRead(soubor) : null;
+            var r = Dotaz(HttpMethod.Put, $"api/video/{Uri.EscapeDataString(id)}/zvuk");
+            r.Content = f != null ? new StreamContent(f) : new ByteArrayContent([]);
+            r.Content.Headers.ContentType = new MediaTypeHeaderValue("audio/mp4");
+            var (s, _) = await Posli(r, TimeSpan.FromMinutes(10), ct);
+            return (int?)s ?? 0;
+        }
+    }
+
+    /// <summary>Stopy videa na serveru: status (0 = nedostupný), zda je chce, a které má.</summary>
+    public async Task<(int Status, bool Chce, List<string> Ma)> StopyVidea(
+        string id, CancellationToken ct = default)
+    {
+        using (MelraLin.Jadro.OrgNahravky.Pro(MelraLin.Jadro.OrgNahravky.Video(id)))
+        {
+            var (k, t) = await Posli(Dotaz(HttpMethod.Get,
+                $"api/video/{Uri.EscapeDataString(id)}/stopy"), TimeSpan.FromSeconds(30), ct);
+            var (chce, ma) = k == HttpStatusCode.OK ? SuroveStopy.Precti(t) : (false, []);
+            return ((int?)k ?? 0, chce, ma);
+        }
+    }
+
+    /// <summary>Surová stopa videa na server; vrací status (0 = nedostupný).</summary>
+    public async Task<int> NahrajStopuVidea(
+        string id, string stopa, string soubor, CancellationToken ct = default)
+    {
+        using (MelraLin.Jadro.OrgNahravky.Pro(MelraLin.Jadro.OrgNahravky.Video(id)))
+        {
+            await using var f = File.OpenRead(soubor);
+            var r = Dotaz(HttpMethod.Put,
+                $"api/video/{Uri.EscapeDataString(id)}/stopy?stopa={Uri.EscapeDataString(stopa)}");
+            r.Content = new StreamContent(f);
+            r.Content.Headers.ContentType = new MediaTypeHeaderValue("audio/mp4");
+            var (s, _) = await Posli(r, TimeSpan.FromMinutes(10), ct);
+            return (int?)s ?? 0;
+        }
     }
 
     /// <summary>Seznam nahrávek na serveru.</summary>

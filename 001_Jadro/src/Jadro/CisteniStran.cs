@@ -42,7 +42,7 @@ public static class CisteniStran
         for (int při = 0; při + úsek / 2 <= délka; při += úsek)
         {
             int n = Math.Min(úsek, délka - při);
-            var z = Ozvena.Zpozdeni(mic8.AsSpan(při, n).ToArray(), sys8.AsSpan(při, n).ToArray(), n);
+            (int vz, float kor) z = Ozvena.Zpozdeni(mic8.AsSpan(při, n).ToArray(), sys8.AsSpan(při, n).ToArray(), n);
             // Čas úseku je jeho střed ve vzorcích 48 kHz.
             výstup.Add(((při + n / 2L) * (Sr / 8000), z.vz, z.kor));
         }
@@ -87,7 +87,7 @@ public static class CisteniStran
             }
             // Zpoždění jen z úseků aspoň poloviční délky; kratší ocas na konci se zahodí.
             if (m8.Count < úsek / 2) break;
-            var z = Ozvena.Zpozdeni(m8.ToArray(), l8.ToArray(), m8.Count);
+            (int vz, float kor) z = Ozvena.Zpozdeni(m8.ToArray(), l8.ToArray(), m8.Count);
             výstup.Add((od + m8.Count / 2L * 6, z.vz, z.kor));
             od += (long)m8.Count * 6;
             if (m8.Count < úsek) break;

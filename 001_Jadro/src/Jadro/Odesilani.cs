@@ -113,7 +113,7 @@ public sealed class FrontaOdesilani
             var vl = await server.NahrajZvuk(id, soubor, TypSouboru(soubor), ct);
             if (vl == VysledekVolani.NeplatnyKod) { Chyba(slozka, m, "neplatný kód"); return VysledekFronty.NeplatnyKod; }
             if (vl == VysledekVolani.PredplatneNeaktivni) return BezPredplatneho(slozka, m);
-            if (vl != VysledekVolani.Hotovo) return Chyba(slozka, m, "zvuk se neodeslal");
+            if (vl != VysledekVolani.Ok) return Chyba(slozka, m, "zvuk se neodeslal");
             m.ZvukOdeslan = true; m.ZvukOdeslanSoubor = m.Soubor; UlozOdesilani(slozka, m);
         }
 
@@ -128,11 +128,11 @@ public sealed class FrontaOdesilani
             OdkazSchuzky = OdkazSchuzky.Precti(slozka),
         };
         var vz = await server.NahrajZaznam(id, zaznam, ct);
-        if (vz == VysledekVolani.Hotovo)
+        if (vz == VysledekVolani.Ok)
             m.PrepisVycisteny = zaznam.Vycisteno;
         if (vz == VysledekVolani.NeplatnyKod) { Chyba(slozka, m, "neplatný kód"); return VysledekFronty.NeplatnyKod; }
         if (vz == VysledekVolani.PredplatneNeaktivni) return BezPredplatneho(slozka, m);
-        if (vz != VysledekVolani.Hotovo) return Chyba(slozka, m, "záznam se neodeslal");
+        if (vz != VysledekVolani.Ok) return Chyba(slozka, m, "záznam se neodeslal");
 
         m.Server = "odeslano"; m.ServerCas = ted().ToString("o"); m.Pokusy = 0; m.DalsiPokus = null; m.PosledniChyba = null;
         UlozOdesilani(slozka, m);
@@ -175,7 +175,7 @@ public sealed class FrontaOdesilani
             UlozOdesilani(slozka, m);
             return VysledekFronty.PredplatneNeaktivni;
         }
-        if (vl != VysledekVolani.Hotovo) return VysledekFronty.Ceka;
+        if (vl != VysledekVolani.Ok) return VysledekFronty.Ceka;
         m.ZvukOdeslanSoubor = m.Soubor;
         UlozOdesilani(slozka, m);
         var zaznam = new ZaznamNahravky
@@ -196,7 +196,7 @@ public sealed class FrontaOdesilani
             UlozOdesilani(slozka, m);
             return VysledekFronty.PredplatneNeaktivni;
         }
-        if (vz != VysledekVolani.Hotovo) return VysledekFronty.Ceka;
+        if (vz != VysledekVolani.Ok) return VysledekFronty.Ceka;
         m.PrepisVycisteny = true;
         m.PrepisZnovu = ted().ToString("o");
         m.ServerCas = m.PrepisZnovu;

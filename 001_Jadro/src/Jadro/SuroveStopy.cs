@@ -214,7 +214,7 @@ public static class SuroveStopy
     }
 
     /// <summary>Pošle serveru stopy videí, které si vyžádal. Vrací počet odeslaných stop.</summary>
-    public static async Task<int> PosliVidea(string slozkaVidei, VideoKlient klient,
+    public static async Task<int> PosliVidea(string slozkaVidei, ServerKlient klient,
         Func<string, string, List<(string, string)>> vytahni, Action<string> log,
         Func<bool>? prerusit = null, Func<DateTime>? ted = null, CancellationToken ct = default)
     {

@@ -108,7 +108,7 @@ var odkaz = Precti(video + ".odkaz");
 	/// </summary>
 	public static bool CekaVideo(string video, DateTime tedUtc)
 	{
-		if (ZvukVidea.CoSeServerem(video, tedUtc) != ZvukVidea.Stav.Hotovo) return true;
+		if (ZvukVidea.CoSeServerem(video, tedUtc) != ZvukVidea.NaServer.Preskocit) return true;
 
 		var znacka = SuroveStopy.ZnackaVidea(video);
 		if (!SuroveStopy.Vyrizeno(znacka) && tedUtc - File.GetLastWriteTimeUtc(video) <= SuroveStopy.Dni)

@@ -150,13 +150,13 @@ public partial class Knihovna : Window
     void UkazCisteni(StavCisteni? c)
     {
         Cisteni.Visibility = c == null ? Visibility.Collapsed : Visibility.Visible;
-        CisteniText.Text = c == StavCisteni.Hotovo ? "Vyčištěno"
-            : c == StavCisteni.Ceka ? "Čistí se…" : "Původní zvuk";
-        CisteniIkona.Text = c == StavCisteni.Hotovo ? "\uE73E" : c == StavCisteni.Ceka ? "\uE895" : "\uE767";
+        CisteniText.Text = c == StavCisteni.Vycisteno ? "Vyčištěno"
+            : c == StavCisteni.Cisti ? "Čistí se…" : "Původní zvuk";
+        CisteniIkona.Text = c == StavCisteni.Vycisteno ? "\uE73E" : c == StavCisteni.Cisti ? "\uE895" : "\uE767";
         CisteniText.Foreground = CisteniIkona.Foreground = (Brush)FindResource(
-            c is StavCisteni.Hotovo or StavCisteni.Ceka ? "Text" : "Sedy");
-        Cisteni.ToolTip = c == StavCisteni.Hotovo ? "Vyčištěný zvuk (bez ozvěny, šumu a ostrých výšek)"
-            : c == StavCisteni.Ceka ? "Zvuk se čistí na pozadí, pak se přehrávání samo přepne"
+            c is StavCisteni.Vycisteno or StavCisteni.Cisti ? "Text" : "Sedy");
+        Cisteni.ToolTip = c == StavCisteni.Vycisteno ? "Vyčištěný zvuk (bez ozvěny, šumu a ostrých výšek)"
+            : c == StavCisteni.Cisti ? "Zvuk se čistí na pozadí, pak se přehrávání samo přepne"
             : "Původní zvuk (čištění vypnuté nebo se nepovedlo)";
     }
 

@@ -62,7 +62,7 @@ public partial class Lista : Window
 
     // Panel nahrávání: nahrává se nebo je pauza.
     private bool RezimPanelu => Stav is StavListy.Pauza or StavListy.Nahrava;
-    private HranaListy hranaTed = HranaListy.Leva;
+    private HranaListy hranaTed = HranaListy.Vpravo;
     private double? podelTed;
     public bool Sbalena { get; private set; }
     public double? OdsazeniY => PolohaPanelu.Vodorovne(hranaTed) ? null : podelTed;
@@ -188,7 +188,7 @@ public partial class Lista : Window
 
     public void UmistiKOkraji(double? y)
     {
-        hranaTed = HranaListy.Leva;
+        hranaTed = HranaListy.Vpravo;
         podelTed = y;
         Umisti(Native.ObrazovkaMyse());
     }
@@ -207,7 +207,7 @@ public partial class Lista : Window
             (hranaTed, podelTed) = PolohaPanelu.Vychozi(o?.Nastaveni.PanelHrana, o?.Nastaveni.PanelPodel, o?.Nastaveni.ListaY);
             return;
         }
-        hranaTed = HranaListy.Leva;
+        hranaTed = HranaListy.Vpravo;
         podelTed = o?.Nastaveni.ListaY;
     }
 
@@ -341,7 +341,7 @@ public partial class Lista : Window
         // Klidová lišta si pamatuje jen odsazení shora.
         if (!RezimPanelu)
         {
-            hranaTed = HranaListy.Leva;
+            hranaTed = HranaListy.Vpravo;
             podelTed = (r.Top - s.WorkingArea.Y) / meritko;
             Umisti(s);
             return;
@@ -918,8 +918,8 @@ public partial class Lista : Window
 
     private (string nazev, string? klavesa, string? cas, string? org) PopisTlacitka(Button b)
     {
-        MelraLin.Jadro.KlavesaVolba volba = o?.Nastaveni.Klavesa ?? KlavesaNahled ?? MelraLin.Jadro.KlavesaVolba.Nic;
-        string? klavesa = volba == MelraLin.Jadro.KlavesaVolba.Nic ? null : MelraLin.Jadro.VirtualniKlavesy.Nazev(volba);
+        MelraLin.Jadro.KlavesaVolba volba = o?.Nastaveni.Klavesa ?? KlavesaNahled ?? MelraLin.Jadro.KlavesaVolba.Vypnuto;
+        string? klavesa = volba == MelraLin.Jadro.KlavesaVolba.Vypnuto ? null : MelraLin.Jadro.VirtualniKlavesy.Nazev(volba);
         string? cas = CasNahravani != null && (Stav is StavListy.Nahrava or StavListy.Pauza)
             ? MelraLin.Jadro.Formaty.Delka(CasNahravani().TotalSeconds)
             : null;

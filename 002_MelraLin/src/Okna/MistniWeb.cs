@@ -68,7 +68,7 @@ internal static class MistniWeb
 		string stav = m.Stav == "recording" ? "Nahrává se"
 			: m.Soukroma ? "Soukromá"
 			: m.Stav == "processing" ? "Odesílá se"
-			: m.Stav == "completed" && CisteniFronta.Stav(s, m) == StavCisteni.Ceka && m.Cisteni == null && CisteniFronta.Zapnuto ? "Čistí se"
+			: m.Stav == "completed" && CisteniFronta.Stav(s, m) == StavCisteni.Cisti && m.Cisteni == null && CisteniFronta.Zapnuto ? "Čistí se"
 			: Predplatne.Neaktivni ? "Neodesláno"
 			: DateTime.Now - (Formaty.CasNahravky(id, m.Zacatek) ?? DateTime.Now) < TimeSpan.FromMinutes(30) && m.Pokusy < 3 ? "Odesílá se" : "Neodesláno";
 		return new Nahravka

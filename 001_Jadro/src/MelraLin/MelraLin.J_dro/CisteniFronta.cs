@@ -148,7 +148,7 @@ public static class ZvukVidea
 
     /// <summary>Projde videa ve složce, nevyčištěná předá k čištění a vyčištěný zvuk
     /// pošle na server. Vrací počet úspěšně odeslaných. Odpověď 402 frontu ukončí.</summary>
-    public static async Task<int> PosliNaServer(string slozkaVidei, VideoKlient klient,
+    public static async Task<int> PosliNaServer(string slozkaVidei, ServerKlient klient,
         Action<string> vycistit, Action<string> log,
         Func<bool>? prerusit = null, CancellationToken ct = default)
     {

@@ -91,7 +91,7 @@ public sealed class Bublina : Window
         }
         if (hListy == nint.Zero || hBubliny == nint.Zero || !Native.GetWindowRect(hListy, out var r))
         {
-            Left = vodorovna ? l.Left + vs - ActualWidth / 2 : l.Left + (l.Hrana == HranaListy.Leva ? l.ActualWidth + 8 : -ActualWidth - 8);
+            Left = vodorovna ? l.Left + vs - ActualWidth / 2 : l.Left + (l.Hrana == HranaListy.Vlevo ? l.ActualWidth + 8 : -ActualWidth - 8);
             Top  = vodorovna ? l.Top + (l.Hrana == HranaListy.Dole ? -ActualHeight - 8 : l.ActualHeight + 8) : l.Top + vz - ActualHeight / 2;
             return;
         }
@@ -107,7 +107,7 @@ public sealed class Bublina : Window
         }
         else
         {
-            x = l.Hrana == HranaListy.Leva ? r.Right + mezera : r.Left - sirka - mezera;
+            x = l.Hrana == HranaListy.Vlevo ? r.Right + mezera : r.Left - sirka - mezera;
             y = r.Top + (int)Math.Round(vz * zoom) - vyska / 2;
         }
         Native.SetWindowPos(hBubliny, nint.Zero, x, y, sirka, vyska,

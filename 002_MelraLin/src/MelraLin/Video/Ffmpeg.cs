@@ -44,7 +44,7 @@ internal static class Ffmpeg
         }
     }
 
-    public static (int kod, string err) Spust(List<string> args, TimeSpan limit)
+    public static (int Kod, string Vystup) Spust(List<string> args, TimeSpan limit)
     {
         var psi = new ProcessStartInfo(Cesta()) { UseShellExecute = false, CreateNoWindow = true,
             RedirectStandardError = true, RedirectStandardOutput = true, RedirectStandardInput = true };

@@ -49,7 +49,7 @@ namespace MelraLin.Okna
 
             foreach (var (volba, nazev) in new[]
             {
-                (PrepisDiktatu.Lokalne, "V počítači"),
+                (PrepisDiktatu.VPocitaci, "V počítači"),
                 (PrepisDiktatu.NaServeru, "Na serveru"),
                 (PrepisDiktatu.Automaticky, "Automaticky"),
             })

@@ -43,7 +43,7 @@ internal static class Testy
                 (Okna.StavListy.Diktuje, "lista-diktat", 110),
                 (Okna.StavListy.Prepisuje, "lista-prepis", 110),
             ];
-            lista.KlavesaNahled = Jadro.KlavesaVolba.Control;
+            lista.KlavesaNahled = Jadro.KlavesaVolba.PravyCtrl;
             foreach (var (s, nazev, vyska) in stavy)
             {
                 lista.NastavStav(s);
@@ -414,7 +414,7 @@ internal static class Testy
             lista.Spektrum = () => pevna;
             lista.NastavVlnu(v);
             await Pockej();
-            (double sirka, double vyska) = hrana is Jadro.HranaListy.Bottom or Jadro.HranaListy.Top ? (98, 30) : (30, 98);
+            (double sirka, double vyska) = hrana is Jadro.HranaListy.Dole or Jadro.HranaListy.Nahore ? (98, 30) : (30, 98);
             Uloz((FrameworkElement)lista.Content, Path.Combine(slozka, nazev + "-svetle.png"), PlochaSvetla, 4);
             Uloz((FrameworkElement)lista.Content, Path.Combine(slozka, nazev + "-tmave.png"), PlochaTmava, 4);
             log.Add($"{nazev}: {lista.ActualWidth}x{lista.ActualHeight}, hrana {lista.Hrana}");
@@ -424,7 +424,7 @@ internal static class Testy
             }
         }
 
-        await Snimek("panel-schuzka", Okna.StavListy.Nahrava, false, Jadro.HranaListy.Bottom, hlas);
+        await Snimek("panel-schuzka", Okna.StavListy.Nahrava, false, Jadro.HranaListy.Dole, hlas);
         lista.CasNahravani = () => TimeSpan.FromSeconds(754);
         ZachytObrazovku(lista, Path.Combine(slozka, "obrazovka-panel-dole.png"), log, 40);
         lista.UkazNajeti(lista.TlStop);
@@ -432,22 +432,22 @@ internal static class Testy
         ZachytObrazovku(lista, Path.Combine(slozka, "obrazovka-panel-bublina.png"), log, 90);
         log.Add("najetí stop v panelu: " + lista.BublinaNajeti?.Zprava);
         lista.SkryjNajeti();
-        await Snimek("panel-video", Okna.StavListy.Nahrava, true, Jadro.HranaListy.Bottom, hlas);
+        await Snimek("panel-video", Okna.StavListy.Nahrava, true, Jadro.HranaListy.Dole, hlas);
         lista.UkazNajeti(lista.TlStop);
         await Pockej();
         Uloz((FrameworkElement)lista.BublinaNajeti!.Content, Path.Combine(slozka, "bublina-najeti-stop.png"), Brushes.White, 3);
         log.Add("najetí stop: " + lista.BublinaNajeti!.Zprava);
         lista.SkryjNajeti();
         lista.CasNahravani = null;
-        await Snimek("panel-ticho", Okna.StavListy.Nahrava, false, Jadro.HranaListy.Bottom, ticho);
-        await Snimek("panel-pauza", Okna.StavListy.Pauza, false, Jadro.HranaListy.Bottom, hlas);
-        await Snimek("panel-svisle", Okna.StavListy.Nahrava, false, Jadro.HranaListy.Right, hlas);
+        await Snimek("panel-ticho", Okna.StavListy.Nahrava, false, Jadro.HranaListy.Dole, ticho);
+        await Snimek("panel-pauza", Okna.StavListy.Pauza, false, Jadro.HranaListy.Dole, hlas);
+        await Snimek("panel-svisle", Okna.StavListy.Nahrava, false, Jadro.HranaListy.Vpravo, hlas);
         ZachytObrazovku(lista, Path.Combine(slozka, "obrazovka-panel-vpravo.png"), log, 40);
-        await Snimek("panel-svisle-pauza", Okna.StavListy.Pauza, true, Jadro.HranaListy.Right, hlas);
+        await Snimek("panel-svisle-pauza", Okna.StavListy.Pauza, true, Jadro.HranaListy.Vpravo, hlas);
 
         // Bez spektra se vlnka po chvíli má uklidnit na nulu.
         lista.NastavStav(Okna.StavListy.Klid);
-        lista.PanelHranaNahled = Jadro.HranaListy.Bottom;
+        lista.PanelHranaNahled = Jadro.HranaListy.Dole;
         lista.NastavStav(Okna.StavListy.Nahrava);
         lista.DokonciAnimaci();
         lista.Spektrum = null;
