@@ -151,6 +151,9 @@ var velikost = i.Length;
 		{
 			var k = Path.GetFullPath(koren).TrimEnd('\\', '/');
 			var v = Path.GetFullPath(f);
+			// Složka na cestě, která je odkazem, by vedla mimo kořen.
+			for (var d = Path.GetDirectoryName(v); d != null && d.Length > k.Length; d = Path.GetDirectoryName(d))
+				if (File.GetAttributes(d).HasFlag(FileAttributes.ReparsePoint)) return false;
 			return k.Length > 3 && v.StartsWith(k + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
 				&& !Path.GetFileName(f).Contains("..");
 		}
