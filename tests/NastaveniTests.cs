@@ -12,4 +12,22 @@ public class NastaveniTests
         Assert.Contains("\"F9\"", File.ReadAllText(soubor));
         Assert.Equal(KlavesaVolba.F9, Nastaveni.Nacti(soubor).Klavesa);
     }
+
+    [Fact]
+    public void Rozbity_soubor_da_vychozi_nastaveni_posledni_diktaty_nejvys_20()
+    {
+        var soubor = Path.Combine(Directory.CreateTempSubdirectory().FullName, "nastaveni.json");
+        foreach (var obsah in new[] { "{\"Email\":\"jan@x.cz\",", "null", "[]", "{\"Klavesa\":\"Neznama\"}", "{\"MazatStare\":\"ano\"}" })
+        {
+            File.WriteAllText(soubor, obsah);
+            var n = Nastaveni.Nacti(soubor);
+            Assert.True(n.SpoustetPoPrihlaseni && n.MazatStare && n.CisteniZvuku, obsah);
+            Assert.Null(n.Email);
+        }
+        var d = new Nastaveni();
+        for (int i = 0; i < 25; i++) d.PridejDiktat("diktát " + i);
+        d.PridejDiktat("  ");
+        Assert.Equal(20, d.PosledniDiktaty.Count);
+        Assert.Equal("diktát 24", d.PosledniDiktaty[0]);
+    }
 }
