@@ -1,6 +1,6 @@
 namespace MelraLin.Jadro.Tests;
 
-[Collection("Staticke")]
+[Collection("Predplatne")]
 public class CisteniFrontaTests
 {
     [Fact]

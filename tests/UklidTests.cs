@@ -1,6 +1,6 @@
 namespace MelraLin.Jadro.Tests;
 
-[Collection("Staticke")]
+[Collection("Predplatne")]
 public class UklidTests
 {
     static string Schuzka(string koren, string id, Action<MetadataSchuzky> nastav)
