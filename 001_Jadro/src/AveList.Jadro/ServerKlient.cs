@@ -414,6 +414,72 @@ public sealed class ServerKlient : IServerOdesilani
         }
     }
 
+    /// <summary>Kusy videa, které server už má: status (0 = nedostupný) a hash
+    /// každého kusu v pořadí ("" = kus chybí).</summary>
+    public async Task<(int Status, List<string> Kusy)> KusyNaServeru(
+        string id, CancellationToken ct = default)
+    {
+        using (MelraLin.Jadro.OrgNahravky.Pro(MelraLin.Jadro.OrgNahravky.Video(id)))
+        {
+            var (k, t) = await Posli(Dotaz(HttpMethod.Get,
+                $"api/video/{Uri.EscapeDataString(id)}/kusy"), TimeSpan.FromSeconds(30), ct);
+            var kusy = new List<string>();
+            if (k == HttpStatusCode.OK)
+                try
+                {
+                    using var d = JsonDocument.Parse(t);
+                    if (d.RootElement.ValueKind == JsonValueKind.Object
+                        && d.RootElement.TryGetProperty("kusy", out var p) && p.ValueKind == JsonValueKind.Array)
+                        kusy = p.EnumerateArray()
+                                .Select(x => x.ValueKind == JsonValueKind.String ? x.GetString()! : "").ToList();
+                }
+                catch (JsonException) { }
+            return ((int?)k ?? 0, kusy);
+        }
+    }
+
+    /// <summary>Jeden kus videa (nejvýš 4 MiB) na server; vrací status (0 = nedostupný).</summary>
+    public async Task<int> NahrajKusVidea(
+        string id, int i, byte[] data, CancellationToken ct = default)
+    {
+        using (MelraLin.Jadro.OrgNahravky.Pro(MelraLin.Jadro.OrgNahravky.Video(id)))
+        {
+            var r = Dotaz(HttpMethod.Put,
+                $"api/video/{Uri.EscapeDataString(id)}/kus/{i}?sha256={KusyVidea.Sha(data)}");
+            r.Content = new ByteArrayContent(data);
+            r.Content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
+            var (s, _) = await Posli(r, TimeSpan.FromMinutes(2), ct);
+            PredplatneOk(s);
+            return (int?)s ?? 0;
+        }
+    }
+
+    /// <summary>Video je celé na serveru: vrací status (0 = nedostupný), https odkaz
+    /// ke sdílení a text chyby ze serveru.</summary>
+    public async Task<(int Status, string? Odkaz, string Text)> DokonciVideo(
+        string id, int pocet, long velikost, string kontrola, double delka, string zacatek,
+        CancellationToken ct = default)
+    {
+        using (MelraLin.Jadro.OrgNahravky.Pro(MelraLin.Jadro.OrgNahravky.Video(id)))
+        {
+            var (s, t) = await PostJson($"api/video/{Uri.EscapeDataString(id)}/hotovo",
+                new { pocet, velikost, kontrola, delka, zacatek }, TimeSpan.FromSeconds(60), ct);
+            PredplatneOk(s);
+            string? odkaz = null;
+            if (s == HttpStatusCode.OK)
+                try
+                {
+                    using var d = JsonDocument.Parse(t);
+                    if (d.RootElement.ValueKind == JsonValueKind.Object
+                        && d.RootElement.TryGetProperty("odkaz", out var o) && o.ValueKind == JsonValueKind.String
+                        && o.GetString() is { } u && u.StartsWith("https://", StringComparison.Ordinal))
+                        odkaz = u;
+                }
+                catch (JsonException) { }
+            return ((int?)s ?? 0, odkaz, TextChyby(t) ?? "");
+        }
+    }
+
     /// <summary>Seznam nahrávek na serveru.</summary>
     public async Task<List<NahravkaServer>?> Nahravky(CancellationToken ct = default)
     {
