@@ -223,8 +223,8 @@ internal static class CisteniZvuku {
             var dm8 = Ozvena.Decimuj(m.Surova, ct);
             var ds8 = Ozvena.Decimuj(sys.Surova, ct);
             var dr8 = refSys == sys.Surova ? ds8 : Ozvena.Decimuj(refSys, ct);
-            var dm = Ozvena.Zpozdeni(dm8, dr8, n);
-            var ds = Ozvena.Zpozdeni(ds8, dm8, n);
+            (int o, float zp) dm = Ozvena.Zpozdeni(dm8, dr8, n);
+            (int o, float zp) ds = Ozvena.Zpozdeni(ds8, dm8, n);
             zpozdeniRepro = dm;
             info.Add($"repro→mikrofon {dm.o * 1000 / Sr} ms / {dm.zp:0.000}, mikrofon→zvuk počítače {ds.o * 1000 / Sr} ms / {ds.zp:0.000}");
             var pm = Path.Combine(prac, m.Jmeno + "-aec.wav");
