@@ -1043,6 +1043,51 @@ public partial class Lista : Window
         orgNazev = nazev is { Length: > 0 } ? nazev : null;
     }
 
+    /// <summary>
+    /// Průběh stahování modelu jako oblouk kolem tlačítka diktování (procent · 3,6°);
+    /// null oblouk schová. Volá se z libovolného vlákna (průběh stahování).
+    /// </summary>
+    public void NastavStahovani(int? procent)
+    {
+        if (!Dispatcher.CheckAccess())
+        {
+            Dispatcher.BeginInvoke(() => NastavStahovani(procent));
+            return;
+        }
+        stahovaniProcent = procent is int p ? System.Math.Clamp(p, 0, 100) : null;
+        if (stahovaniProcent is not int pr)
+        {
+            StahovaniOblouk.Visibility = Visibility.Collapsed;
+            StahovaniOblouk.Data = null;
+        }
+        else
+        {
+            // Oblouk ve čtverci tlačítka (24×24) od horního bodu po směru hodin.
+            const double Stred = 12, Polomer = 10;
+            StahovaniOblouk.Width = StahovaniOblouk.Height = 2 * Stred;
+            if (pr >= 100)
+            {
+                StahovaniOblouk.Data = new EllipseGeometry(new Point(Stred, Stred), Polomer, Polomer);
+            }
+            else
+            {
+                double uhel = pr * 3.6 * System.Math.PI / 180;
+                var konec = new Point(Stred + Polomer * System.Math.Sin(uhel), Stred - Polomer * System.Math.Cos(uhel));
+                var obrazec = new PathFigure { StartPoint = new Point(Stred, Stred - Polomer), IsClosed = false };
+                obrazec.Segments.Add(new ArcSegment(konec, new Size(Polomer, Polomer), 0, pr > 50,
+                    SweepDirection.Clockwise, true));
+                StahovaniOblouk.Data = new PathGeometry(new[] { obrazec });
+            }
+            StahovaniOblouk.Visibility = Visibility.Visible;
+        }
+
+        // Otevřená bublina u tlačítka diktování ukáže nový stav.
+        if (najetoNa == TlDiktovat)
+        {
+            UkazNajeti(TlDiktovat);
+        }
+    }
+
     private void Menu_Opened(object sender, RoutedEventArgs e)
     {
         menuOtevrene = true;
