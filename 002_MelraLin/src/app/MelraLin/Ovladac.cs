@@ -859,7 +859,7 @@ public class Ovladac
         UkazNastaveni();
     }
 
-    public async void UkazPruvodce()
+    public void UkazPruvodce()
     {
         if (pruvodce != null)
         {
@@ -870,7 +870,6 @@ public class Ovladac
         w.Closed += (_, _) => { if (pruvodce == w) pruvodce = null; };
         pruvodce = w;
         w.Show();
-        w.UkazOrg(await NactiOrg());
     }
 
     /// <summary>Odeslat znovu: schůzce se vynulují pokusy, video se znovu označí k odeslání.</summary>
