@@ -119,7 +119,7 @@ public class Ovladac
         lista.NastavPredplatne(Predplatne.Neaktivni);
         hak = new KlavesnicovyHak();
         if (!hak.Bezi) lista.UkazBublinu("Klávesovou zkratku se nepodařilo zapnout, diktuj tlačítkem", 6);
-        hak.Akce += a => ui.BeginInvoke(() => AkceKlavesy(a));
+        hak.Akce += a => ui.BeginInvoke(() => Klavesa(a));
         NastavKlavesu();
         Uloziste.NastavSpousteni(n.SpoustetPoPrihlaseni);
 
@@ -208,7 +208,7 @@ public class Ovladac
 
     #region Diktát
 
-    private void AkceKlavesy(AkceKlavesy a)
+    private void Klavesa(AkceKlavesy a)
     {
         switch (a)
         {
@@ -403,7 +403,10 @@ public class Ovladac
         }
     }
 
-    public async void StopNahravani()
+    public async void StopNahravani() => await Zastav();
+
+    /// <summary>Zastaví schůzku (dokončí ji na pozadí) nebo video.</summary>
+    private async Task Zastav()
     {
         if (schuzka is { } s)
         {
@@ -430,7 +433,7 @@ public class Ovladac
             {
                 Uloziste.Zapis("schůzka: dokončení " + e);
             }
-            knihovna?.Nacti();
+            _ = knihovna?.Nacti();
             _ = Prace();
         }
         else if (video != null)
@@ -583,7 +586,7 @@ public class Ovladac
         {
             Uloziste.Zapis("video: stop " + e);
         }
-        knihovna?.Nacti();
+        _ = knihovna?.Nacti();
         _ = Prace();
     }
 
@@ -1009,7 +1012,7 @@ public class Ovladac
 
     private void ZmenaFronty(VysledekFronty v)
     {
-        knihovna?.Nacti();
+        _ = knihovna?.Nacti();
         if (v == VysledekFronty.NeplatnyKod)
             lista.UkazBublinu("Server tě nezná. Přihlas se znovu v Nastavení.", 6, ("Nastavení", UkazNastaveni));
         else if (v == VysledekFronty.PredplatneNeaktivni)
@@ -1109,10 +1112,7 @@ public class Ovladac
         diktat = null;
         try
         {
-            if (schuzka != null || video != null) StopNahravani();
-            // Dokončení schůzky a videa běží na pozadí; počká se na něj jen krátce.
-            await Task.Delay(video != null ? 0 : 100);
-            if (video != null) await StopVidea();
+            await Zastav();
         }
         catch (Exception e)
         {
@@ -1144,9 +1144,11 @@ public class Ovladac
         {
             await Task.Run(async () =>
             {
-                await fronta.Dohon();
+                // Bez přihlášení se nic neodesílá; neaktivní předplatné se jen ověří znovu.
+                if (Uloziste.Kod != null && Predplatne.Neaktivni) await Server.Ja();
                 if (Uloziste.Kod != null && !Predplatne.Neaktivni)
                 {
+                    await fronta.Dohon();
                     await SuroveStopy.PosliSchuzky(Uloziste.Schuzky, Server, StopyNaServer.Priprav, Uloziste.Zapis);
                     await SuroveStopy.PosliVidea(Uloziste.Videa, Server, StopyNaServer.Vytahni, Uloziste.Zapis,
                         () => video != null);
@@ -1167,7 +1169,7 @@ public class Ovladac
         {
             praceBezi = false;
         }
-        knihovna?.Nacti();
+        _ = knihovna?.Nacti();
     }
 
     /// <summary>Fronta čištění: schůzky a videa po jednom, ne během nahrávání a diktátu.</summary>
