@@ -729,10 +729,9 @@ public class Ovladac
         }
         catch (Exception e)
         {
+            // Diktát jde zatím na server; načíst se zkusí znovu příště.
             Uloziste.Zapis("přepis: načtení modelu " + e.Message);
-            if (ModelPrepisu.Podle(lp == lokalni ? model?.Nazev ?? "" : "") is { } m)
-                ModelPrepisu.Zamitni(Uloziste.KorenModelu, m, Uloziste.Verze, "model se nenačetl: " + e.Message);
-            PouzijModel(null);
+            if (lp == lokalni) nacteni = null;
             return null;
         }
     }
