@@ -79,4 +79,59 @@ public class OdesilaniTests
         var m = MetadataSchuzky.Nacti(slozka)!;
         Assert.Equal((3, ted + FrontaOdesilani.Pauzy[2]), (m.Pokusy, m.DalsiPokus));
     }
+
+    static MetadataSchuzky Vycistena() => new()
+    {
+        Id = Id, Zacatek = "2025-03-04T09:00:00Z", Stav = "completed", Soubor = "smichano-ciste.m4a",
+        Server = "odeslano", ServerCas = "2025-03-04T09:30:00Z", Cisteni = 1, CisteniCas = "2025-03-04T09:45:00Z", PrepisVycisteny = false,
+    };
+
+    [Fact]
+    public async Task Vycistena_schuzka_odejde_znovu_a_402_pokus_nespotrebuje()
+    {
+        using var s = new ServerVTestu();
+        var klient = s.Klient(await s.Prihlas());
+        var koren = Directory.CreateTempSubdirectory().FullName;
+        var slozka = Path.Combine(koren, Id);
+        Vycistena().Uloz(slozka);
+        var ciste = Enumerable.Range(0, 3000).Select(i => (byte)(i * 7)).ToArray();
+        File.WriteAllBytes(Path.Combine(slozka, "smichano-ciste.m4a"), ciste);
+        var fronta = new FrontaOdesilani(koren, klient, () => Ted);
+        var zmeny = new List<VysledekFronty>();
+        fronta.Zmena += (_, v) => zmeny.Add(v);
+
+        await fronta.Dohon();
+        Assert.Equal(0, MetadataSchuzky.Nacti(slozka)!.PrepisZnovuPokusy);
+        s.Server.AktivujPredplatne();
+        await fronta.Dohon();
+        Assert.Equal([VysledekFronty.PredplatneNeaktivni, VysledekFronty.Odeslano], zmeny);
+        var m = MetadataSchuzky.Nacti(slozka)!;
+        Assert.Equal((true, 1, Ted.ToString("o")), (m.PrepisVycisteny, m.PrepisZnovuPokusy, m.PrepisZnovu));
+        Assert.False(FrontaOdesilani.MaJitZnovu(m, Ted));
+        var cil = Path.Combine(koren, "stazeno.m4a");
+        Assert.True(await klient.StahniZvuk(Id, cil));
+        Assert.Equal(ciste, File.ReadAllBytes(cil));
+    }
+
+    [Fact]
+    public void Znovu_jen_vycistene_do_3_dni_a_nejvys_3_pokusy()
+    {
+        Assert.True(FrontaOdesilani.MaJitZnovu(Vycistena(), Ted.AddDays(2.9)));
+        foreach (var zmena in new Action<MetadataSchuzky>[]
+        {
+            m => m.Server = null, m => m.Soukroma = true, m => m.Cisteni = null, m => m.PrepisVycisteny = true,
+            m => m.PrepisZnovu = "2025-03-04T10:00:00Z", m => m.PrepisZnovuPokusy = 3, m => m.Zacatek = "2025-02-28T09:00:00Z",
+        })
+        {
+            var m = Vycistena();
+            zmena(m);
+            Assert.False(FrontaOdesilani.MaJitZnovu(m, Ted));
+        }
+        // starší metadata bez příznaku: rozhoduje, zda čištění doběhlo až po odeslání
+        var stara = Vycistena();
+        stara.PrepisVycisteny = null;
+        Assert.True(FrontaOdesilani.MaJitZnovu(stara, Ted));
+        stara.CisteniCas = "2025-03-04T09:10:00Z";
+        Assert.False(FrontaOdesilani.MaJitZnovu(stara, Ted));
+    }
 }
