@@ -5,40 +5,42 @@ using System.Text;
 
 namespace MelraLin.Jadro.Tests;
 
-public class StahovacModeluTests
+/// Malý HTTP server na 127.0.0.1; odpověď volí test podle cesty a začátku rozsahu (Range).
+/// <c>Utnout</c> ohlásí o tolik bajtů víc, než pošle (přerušený přenos).
+internal sealed class HttpNaLoopbacku : IDisposable
 {
-    /// Malý HTTP server na 127.0.0.1; odpověď volí test podle cesty a začátku rozsahu (Range).
-    sealed class Server : IDisposable
+    readonly TcpListener l = new(IPAddress.Loopback, 0);
+    public readonly List<(string Cesta, long? Od)> Dotazy = [];
+    public int Utnout;
+    public string Url => $"http://127.0.0.1:{((IPEndPoint)l.LocalEndpoint).Port}/model";
+
+    public HttpNaLoopbacku(Func<string, long?, (int Kod, byte[] Telo)> odpoved)
     {
-        readonly TcpListener l = new(IPAddress.Loopback, 0);
-        public readonly List<(string Cesta, long? Od)> Dotazy = [];
-        public string Url => $"http://127.0.0.1:{((IPEndPoint)l.LocalEndpoint).Port}/model";
-
-        public Server(Func<string, long?, (int Kod, byte[] Telo)> odpoved)
+        l.Start();
+        _ = Task.Run(async () =>
         {
-            l.Start();
-            _ = Task.Run(async () =>
+            while (true)
             {
-                while (true)
-                {
-                    using var c = await l.AcceptTcpClientAsync();
-                    var s = c.GetStream();
-                    var r = new StreamReader(s, Encoding.ASCII);
-                    var cesta = (await r.ReadLineAsync())!.Split(' ')[1];
-                    long? od = null;
-                    for (string? h; !string.IsNullOrEmpty(h = await r.ReadLineAsync());)
-                        if (h.StartsWith("Range: bytes=", StringComparison.OrdinalIgnoreCase)) od = long.Parse(h[13..].TrimEnd('-'));
-                    lock (Dotazy) Dotazy.Add((cesta, od));
-                    var (kod, telo) = odpoved(cesta, od);
-                    await s.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 {kod} X\r\nContent-Length: {telo.Length}\r\nConnection: close\r\n\r\n"));
-                    await s.WriteAsync(telo);
-                }
-            });
-        }
-
-        public void Dispose() => l.Stop();
+                using var c = await l.AcceptTcpClientAsync();
+                var s = c.GetStream();
+                var r = new StreamReader(s, Encoding.ASCII);
+                var cesta = (await r.ReadLineAsync())!.Split(' ')[1];
+                long? od = null;
+                for (string? h; !string.IsNullOrEmpty(h = await r.ReadLineAsync());)
+                    if (h.StartsWith("Range: bytes=", StringComparison.OrdinalIgnoreCase)) od = long.Parse(h[13..].TrimEnd('-'));
+                lock (Dotazy) Dotazy.Add((cesta, od));
+                var (kod, telo) = odpoved(cesta, od);
+                await s.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 {kod} X\r\nContent-Length: {telo.Length + Utnout}\r\nConnection: close\r\n\r\n"));
+                await s.WriteAsync(telo);
+            }
+        });
     }
 
+    public void Dispose() => l.Stop();
+}
+
+public class StahovacModeluTests
+{
     static byte[] Data(int n, int seed) { var b = new byte[n]; new Random(seed).NextBytes(b); return b; }
     static SouborModelu Soubor(string nazev, byte[] d, string? cesta = null) =>
         new(nazev, d.Length, Convert.ToHexString(SHA256.HashData(d)).ToLowerInvariant(), cesta);
@@ -48,7 +50,7 @@ public class StahovacModeluTests
     {
         var a = Data(100_000, 1);
         var b = Data(3000, 2);
-        using var server = new Server((cesta, od) =>
+        using var server = new HttpNaLoopbacku((cesta, od) =>
         {
             var d = cesta == "/model/a.bin" ? a : cesta == "/model/pod/b.bin" ? b : null;
             return d is null ? (404, []) : od is { } o ? (206, d[(int)o..]) : (200, d);
@@ -81,7 +83,7 @@ public class StahovacModeluTests
     public async Task Rozsah_416_zahodi_part_a_spatny_otisk_smaze_stazene()
     {
         var a = Data(5000, 3);
-        using var server = new Server((_, od) => od is null ? (200, a) : (416, []));
+        using var server = new HttpNaLoopbacku((_, od) => od is null ? (200, a) : (416, []));
         var slozka = Directory.CreateTempSubdirectory().FullName;
         var part = Path.Combine(slozka, "a.bin.part");
         File.WriteAllBytes(part, Data(800, 4));                               // zbytek jiné verze souboru
