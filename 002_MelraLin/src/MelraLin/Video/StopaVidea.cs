@@ -155,14 +155,17 @@ internal sealed class StopaVidea : IDisposable
 
     public void Dispose()
     {
+        WasapiCapture? c;
         lock (zamek)
         {
             if (!konec)
                 Uloziste.Zapis($"video: {(pocitac ? "zvuk počítače" : "mikrofon")}: srovnání hodin +{srovnani.Vlozeno} / -{srovnani.Vypusteno} vzorků, ticho {srovnani.Ticho} vzorků");
             konec = true;
-            try { cap?.StopRecording(); } catch { }
-            cap?.Dispose(); cap = null;
+            c = cap; cap = null;
         }
+        // Dispose zachycení čeká na jeho vlákno, jehož Prijmi bere týž zámek: proto mimo zámek.
+        try { c?.StopRecording(); } catch { }
+        c?.Dispose();
         pumpa.Dispose();
         zrus.Cancel();
         fronta.CompleteAdding();
