@@ -662,8 +662,8 @@ public class Ovladac
                 using (var http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan })
                 {
                     ZobrazStahovani(0);
-                    stazeno = await new StahovacModelu(http, stahnout).Stahni(slozka,
-                        p => ui.BeginInvoke(() => ZobrazStahovani(p)), Uloziste.Zapis);
+                    stazeno = await Task.Run(() => new StahovacModelu(http, stahnout).Stahni(slozka,
+                        p => ui.BeginInvoke(() => ZobrazStahovani(p)), Uloziste.Zapis));
                 }
                 ZobrazStahovani(null);
                 if (stazeno)
@@ -1088,6 +1088,7 @@ public class Ovladac
             try { File.Delete(exe); } catch { }
             return "Stažená aktualizace nesedí, zahozena";
         }
+        await Zastav();
         Uloziste.OdblokujExe(exe);
         // Nová verze se spustí až po skončení téhle, aby se mohla nainstalovat na její místo.
         Process.Start(new ProcessStartInfo("cmd.exe", $"/c timeout /t 2 /nobreak >nul & start \"\" \"{exe}\"")
@@ -1103,6 +1104,7 @@ public class Ovladac
     /// <summary>Zastaví nahrávání, háček, časovače a okna a ukončí aplikaci.</summary>
     public async void Ukonci()
     {
+        lista.Hide();
         tikHovoru.Stop();
         tikPrace.Stop();
         hak?.Dispose();
