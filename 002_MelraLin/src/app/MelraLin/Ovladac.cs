@@ -29,6 +29,7 @@ public class Ovladac
     private readonly Vkladac vkladac;
     private readonly Lista lista;
     private KlavesnicovyHak? hak;
+    private KlavesaVolba? nastavenaKlavesa;
     private readonly DispatcherTimer tikHovoru = new() { Interval = TimeSpan.FromSeconds(1) };
     private readonly DispatcherTimer tikPrace = new() { Interval = TimeSpan.FromMinutes(1) };
 
@@ -171,7 +172,9 @@ public class Ovladac
 
     private void NastavKlavesu()
     {
-        if (hak == null) return;
+        // Nová zkratka vynuluje stav klávesy, proto jen při změně.
+        if (hak == null || nastavenaKlavesa == n.Klavesa) return;
+        nastavenaKlavesa = n.Klavesa;
         hak.Stav.Zkratka = VirtualniKlavesy.Zkratka(n.Klavesa);
         hak.Stav.Maskovat = VirtualniKlavesy.Maskovat(n.Klavesa);
     }
@@ -213,8 +216,8 @@ public class Ovladac
         switch (a)
         {
             case Jadro.AkceKlavesy.Spust: ZacniDiktat(); break;
-            case Jadro.AkceKlavesy.Ukonci: UkonciDiktat(); break;
-            case Jadro.AkceKlavesy.Zrus: ZrusDiktat(); break;
+            case Jadro.AkceKlavesy.Ukonci: DokonciDiktat(); break;
+            case Jadro.AkceKlavesy.Zrus: Zrus(); break;
         }
     }
 
@@ -222,6 +225,7 @@ public class Ovladac
 
     private void ZacniDiktat()
     {
+        if (prepisuje) hak?.Stav.Reset();
         if (diktat != null || prepisuje) return;
         var d = new NahravacDiktatu();
         try
@@ -241,21 +245,32 @@ public class Ovladac
         if (VolbaPrepisu.Rozhodni(n.Prepis, StavPocitace()).Kde == KdePrepsat.Pocitac) _ = NactiModel();
     }
 
+    // Tlačítka lišty vrátí i stav klávesy (mohla být v režimu volných rukou).
     public void ZrusDiktat()
+    {
+        hak?.Stav.Reset();
+        Zrus();
+    }
+
+    public void UkonciDiktat()
+    {
+        hak?.Stav.Reset();
+        DokonciDiktat();
+    }
+
+    private void Zrus()
     {
         if (diktat == null) return;
         diktat.Dispose();
         diktat = null;
-        hak?.Stav.Reset();
         Klid();
     }
 
-    public async void UkonciDiktat()
+    private async void DokonciDiktat()
     {
         if (diktat == null) return;
         var d = diktat;
         diktat = null;
-        hak?.Stav.Reset();
         prepisuje = true;
         lista.NastavStav(StavListy.Prepisuje);
         string? text = null;
@@ -338,9 +353,9 @@ public class Ovladac
         a != null && string.Equals(Path.GetFullPath(a).TrimEnd('\\', '/'), Path.GetFullPath(b).TrimEnd('\\', '/'),
             StringComparison.OrdinalIgnoreCase);
 
-    public void ZacniSchuzku() => ZacniSchuzku(null);
+    public void ZacniSchuzku() => ZacniSchuzku(null, false);
 
-    private bool ZacniSchuzku(SnimekHovoru? snimek)
+    private bool ZacniSchuzku(SnimekHovoru? snimek, bool auto)
     {
         if (schuzka != null || video != null || spoustiVideo) return false;
         NahravacSchuzky s;
@@ -354,7 +369,7 @@ public class Ovladac
             return false;
         }
         schuzka = s;
-        schuzkaAuto = snimek != null;
+        schuzkaAuto = auto;
         var z = zivy = NovyZivyPrepis(ZivyPrepis.SouborSchuzky(s.Slozka));
         s.Zivy = (stopa, pozice, f, v, od, pocet) => z.Pridej(stopa, pozice, f, v.AsSpan(od, pocet));
         lista.Video = false;
@@ -427,7 +442,7 @@ public class Ovladac
                     return m;
                 });
                 if (Oznameni.Zapnuto(n, Oznameni.Ulozeno))
-                    lista.UkazBublinu(m.Stav == "completed" ? "Schůzka je uložená" : "Schůzku se nepodařilo dokončit", 4);
+                    lista.UkazBublinu(m.Soubor != null ? "Schůzka je uložená" : "Schůzku se nepodařilo dokončit", 4);
             }
             catch (Exception e)
             {
@@ -480,7 +495,7 @@ public class Ovladac
         bool nahrava = schuzka != null;
         var a = detekce.Krok(s, ted, AutoNahravani.Vysledek(n.OrgAutoNahravani, n.AutoNahravani),
             nahrava && schuzkaAuto, nahrava && !schuzkaAuto, video != null || spoustiVideo || diktat != null || prepisuje);
-        if (a == AkceHovoru.Zacni && !ZacniSchuzku(s)) detekce.ZacatekSelhal();
+        if (a == AkceHovoru.Zacni && !ZacniSchuzku(s, true)) detekce.ZacatekSelhal();
         else if (a == AkceHovoru.Ukonci && schuzka != null && schuzkaAuto) StopNahravani();
 
         hovorTrva = detekce.Druh != 0;
@@ -489,10 +504,10 @@ public class Ovladac
         if (k == AkceKonce.Nabidni)
             lista.UkazBublinu("Hovor skončil. Ukončit nahrávání?", 15, ("Ukončit", StopNahravani));
         else if (k == AkceKonce.Pokracuj)
-            lista.UkazBublinu("Hovor běží a nahrávání stojí", 15, ("Pokračovat", PrepniPauzu));
+            lista.UkazBublinu("Hovor běží a nahrávání stojí", 15, ("Pokračovat", () => { if (schuzka?.Pozastaveno == true) PrepniPauzu(); }));
 
         var nabidnout = nabidka.Krok(s, ted, schuzka != null || video != null, diktat != null);
-        if (nabidnout == true) lista.UkazBublinu("Nahrát schůzku?", 15, ("Nahrát", ZacniSchuzku));
+        if (nabidnout == true) lista.UkazBublinu("Nahrát schůzku?", 15, ("Nahrát", () => ZacniSchuzku(s, false)));
         else if (nabidnout == false) lista.SkryjBublinu();
     }
 
@@ -947,7 +962,12 @@ public class Ovladac
     {
         var (v, p) = await Server.OverEmailovyKod(email, kod);
         if (v != VysledekVolani.Ok || p == null)
-            return (false, v == VysledekVolani.NeplatnyKod ? "Kód neplatí" : "Server nejde zastihnout");
+            return (false, v switch
+            {
+                VysledekVolani.NeplatnyKod => "Kód neplatí",
+                VysledekVolani.PredplatneNeaktivni => "Předplatné neaktivní",
+                _ => "Server nejde zastihnout",
+            });
         Uloziste.Kod = p.Token;
         n.Email = p.Email;
         n.Uloz(Uloziste.SouborNastaveni);
