@@ -94,6 +94,7 @@ public class Ovladac
         {
             n.HovoryUrl = url;
             n.Uloz(Uloziste.SouborNastaveni);
+            nastaveniOkno?.UkazJenNahravani(url != null && Uloziste.Kod != null);
         });
 
         // Server: adresa z MELRALIN_SERVER (např. místní náhrada), jinak produkční.
@@ -850,7 +851,7 @@ public class Ovladac
         UkazKnihovnu();
     }
 
-    public void UkazNastaveni()
+    public async void UkazNastaveni()
     {
         if (nastaveniOkno != null)
         {
@@ -862,6 +863,9 @@ public class Ovladac
         nastaveniOkno = w;
         w.Show();
         w.Activate();
+        // Přihlášený účet se ukáže jménem ze serveru.
+        if (Uloziste.Kod != null && await Server.Ja() is { } ja && ja.Jmeno != null && Uloziste.Kod != null)
+            w.NastavStavKodu("Přihlášen: " + ja.Jmeno);
     }
 
     /// <summary>Nastavení ve webové knihovně, je-li otevřená, jinak okno.</summary>
