@@ -549,8 +549,8 @@ public class Ovladac
             v.Zivy = () => blok;
             v.Zastaveno += text => ui.BeginInvoke(async () =>
             {
-                lista.UkazBublinu(text, 8);
                 if (video == v) await StopVidea();
+                lista.UkazBublinu(text, 8);                   // důvod zastavení zůstane poslední
             });
             lista.Video = true;
             lista.CasNahravani = () => v.Delka;
@@ -684,19 +684,22 @@ public class Ovladac
                 ZobrazStahovani(null);
                 if (stazeno)
                 {
-                    string text;
-                    using (var lp = new LokalniPrepis(stahnout, slozka, VolbaPrepisu.Vlaken(Pocitac.FyzickychJader())))
+                    string text = "";
+                    string? chyba = null;
+                    try
                     {
+                        using var lp = new LokalniPrepis(stahnout, slozka, VolbaPrepisu.Vlaken(Pocitac.FyzickychJader()));
                         await lp.Nacti();
                         text = await lp.Prepis(KontrolniZvuk.Nacti());
                     }
+                    catch (Exception e) { chyba = "kontrolní přepis spadl: " + e.Message; }   // jako nesedící přepis
                     Uloziste.Zapis($"model {stahnout.Nazev}: kontrolní přepis „{text}“");
-                    if (KontrolaPrepisu.Prosel(text))
+                    if (chyba == null && KontrolaPrepisu.Prosel(text))
                     {
                         PouzijModel(stahnout);
                         ModelPrepisu.UklidOstatni(koren, stahnout);
                     }
-                    else ModelPrepisu.Zamitni(koren, stahnout, Uloziste.Verze, "kontrolní přepis nesedí: " + text);
+                    else ModelPrepisu.Zamitni(koren, stahnout, Uloziste.Verze, chyba ?? "kontrolní přepis nesedí: " + text);
                 }
             }
             if (VolbaPrepisu.NacistPredem(n.Prepis, StavPocitace())) await NactiModel();
@@ -795,8 +798,12 @@ public class Ovladac
             (id, druh, nazev) => Server.Prejmenuj(id, druh, nazev),
             Uloziste.Kod != null ? new TymZdroj(async () => (await Server.OrgNahravky())!,
                 async p => (await Server.OrgNahravka(p.Typ, p.Kdo, p.Id))!, StahniOrgZvuk) : null,
-            new PresunZdroj(() => Orgy, () => orgMoje, async (klic, org) => (await Server.OrgPresun(klic, org))!,
-                () => _ = NactiMoje()),
+            new PresunZdroj(() => Orgy, () => orgMoje, async (klic, org) =>
+                {
+                    var chyba = await Server.OrgPresun(klic, org);
+                    if (chyba == null) await NactiMoje();     // detail a nabídka hned ukážou novou organizaci
+                    return chyba!;
+                }, () => _ = NactiMoje()),
             new SdileniZdroj(async (typ, id, kdo) => (await Server.OrgSdileni(typ, id, kdo))!,
                 async (typ, id, kdo, pro) =>
                 {
