@@ -21,6 +21,7 @@ public sealed class Bublina : Window
     private readonly Border ramecek;
     private readonly DispatcherTimer skryt = new();
     private FrameworkElement cil;
+    private (string, Action)[] akce = [];                 // akce tlačítek z posledního Ukaz
     private static readonly Brush Bila = Brushes.White;
 
     public string Zprava { get; private set; }           // text bubliny
@@ -33,17 +34,19 @@ public sealed class Bublina : Window
     public void Ukaz(string zprava, Lista lista, double sekund, string klavesa, string cas,
         string doplnek, FrameworkElement u, params (string, Action)[] tl)
     {
+        akce = tl;
         if (tl.Length != tlacitka.Children.Count
             || tl.Where((t, i) => (tlacitka.Children[i] as Button)?.Content as string != t.Item1).Any())
         {
             tlacitka.Children.Clear();
-            foreach (var (znak, akce) in tl)
+            foreach (var (znak, _) in tl)
             {
+                int i = tlacitka.Children.Count;
                 var b = new Button { Content = znak, Margin = new Thickness(6, 0, 0, 0),
                     Padding = new Thickness(12, 4, 12, 4), FontSize = 13, FontWeight = FontWeights.SemiBold,
                     Cursor = System.Windows.Input.Cursors.Hand,
                     Style = (Style)Application.Current.FindResource(znak == "✕" ? "Tl" : "TlHlavni") };
-                b.Click += (_, _) => { skryt.Stop(); Hide(); akce(); };
+                b.Click += (_, _) => { skryt.Stop(); Hide(); akce[i].Item2(); };
                 tlacitka.Children.Add(b);
             }
         }

@@ -54,16 +54,20 @@ internal sealed class StopaVidea : IDisposable
 
     public void Napoj()
     {
+        WasapiCapture? stary;
+        lock (zamek) { stary = cap; cap = null; }
+        // Dispose zachycení čeká na jeho vlákno, jehož Prijmi bere týž zámek: proto mimo zámek.
+        try { stary?.StopRecording(); } catch { }
+        stary?.Dispose();
         lock (zamek)
         {
-            try { cap?.StopRecording(); } catch { }
-            cap?.Dispose(); cap = null;
+            WasapiCapture? c = null;
             try
             {
                 using var enumer = new MMDeviceEnumerator();
                 var dev = enumer.GetDefaultAudioEndpoint(pocitac ? DataFlow.Render : DataFlow.Capture, Role.Console);
                 Zarizeni = dev.FriendlyName;
-                WasapiCapture c = pocitac ? new WasapiLoopbackCapture(dev) : new WasapiCapture(dev);
+                c = pocitac ? new WasapiLoopbackCapture(dev) : new WasapiCapture(dev);
                 c.DataAvailable += (_, e) => Prijmi(c, e);
                 c.StartRecording();
                 cap = c;
@@ -71,6 +75,7 @@ internal sealed class StopaVidea : IDisposable
             }
             catch (Exception e)
             {
+                c?.Dispose();
                 // Bez zvukové stopy má i nahrávání obrazu smysl: vezme se to jako tiché, nicméně nic se nezastaví.
                 Zarizeni = "žádné";
                 Uloziste.Zapis($"video: {(pocitac ? "zvuk počítače" : "mikrofon")} nejde nahrávat ({e.Message}), stopa bude tichá");

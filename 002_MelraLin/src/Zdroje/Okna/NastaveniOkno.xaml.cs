@@ -546,7 +546,7 @@ namespace MelraLin.Okna
         /// </summary>
         public static void Kopiruj(Button tl, string text)
         {
-            var puvodni = tl.Content;
+            var puvodni = tl.Tag ??= tl.Content;              // při dalším kliku už Content nese „Zkopírováno"
             try { Clipboard.SetText(text); tl.Content = "Zkopírováno"; } catch { /* schránku může držet jiný proces */ }
             var t = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1.5) };
             t.Tick += (_, _) => { t.Stop(); tl.Content = puvodni; };

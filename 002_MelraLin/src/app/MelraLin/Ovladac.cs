@@ -448,6 +448,7 @@ public class Ovladac
             catch (Exception e)
             {
                 Uloziste.Zapis("schůzka: dokončení " + e);
+                await Task.Run(() => z?.Dispose());      // živý přepis nesmí běžet dál bez schůzky
             }
             _ = knihovna?.Nacti();
             _ = Prace();
@@ -601,6 +602,8 @@ public class Ovladac
         catch (Exception e)
         {
             Uloziste.Zapis("video: stop " + e);
+            v.Dispose();
+            await Task.Run(() => z?.Dispose());          // živý přepis nesmí běžet dál bez videa
         }
         _ = knihovna?.Nacti();
         _ = Prace();

@@ -725,6 +725,7 @@ internal static class Testy
         static string Kde(MelraLin.Video.NahravacVidea v) => v.Okno != IntPtr.Zero ? "okno" : "obrazovka";
         bool ok = true;
         System.Windows.Forms.Screen obrazovka = System.Windows.Forms.Screen.PrimaryScreen!;
+        List<System.Diagnostics.Process> spustene = [];
 
         // Testovací okno vzniká v podprocesu; čeká se, až se jeho titulek objeví v seznamu oken.
         (System.Diagnostics.Process Proces, IntPtr Hwnd) Okno(string titul)
@@ -744,6 +745,7 @@ internal static class Testy
                 psi.ArgumentList.Add(a);
             }
             System.Diagnostics.Process p = System.Diagnostics.Process.Start(psi)!;
+            spustene.Add(p);
             for (int i = 0; i < 100; i++)
             {
                 MelraLin.Video.OknoKNahrani? x = MelraLin.Video.SeznamOken.Seznam(false).FirstOrDefault(o => o.Nazev == titul);
@@ -845,6 +847,10 @@ internal static class Testy
         {
             log.Add("C/D) CHYBA: " + ex);
             ok = false;
+        }
+        finally
+        {
+            spustene.ForEach(Zavri);                  // testovací okna nezůstanou běžet ani po chybě
         }
         log.Add("okna: " + (ok ? "OK" : "ŠPATNĚ"));
         return ok;

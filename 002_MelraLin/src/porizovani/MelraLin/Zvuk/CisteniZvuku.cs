@@ -98,6 +98,8 @@ internal static class CisteniZvuku {
                 $"({v.Popis}){(stary != null ? ", předtím " + stary : "")}");
             return v;
         } finally {
+            // Po přesunu už dočasný soubor neexistuje; po chybě z něj nezůstane polovičatý výsledek.
+            try { File.Delete(Path.Combine(slozka, "." + Vystup + ".tmp")); } catch { }
             try { Directory.Delete(prac, recursive: true); } catch { }
         }
     }
