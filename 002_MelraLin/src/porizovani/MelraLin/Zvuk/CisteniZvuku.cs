@@ -75,11 +75,11 @@ internal static class CisteniZvuku {
         var sw = Stopwatch.StartNew();
         var prac = Path.Combine(Path.GetTempPath(), "melralin-cisteni-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(prac);
+        var docasny = Path.Combine(slozka, "." + Vystup + ".tmp");
         try {
             var stopy = CisteniFronta.Stopy.Select(s => Path.Combine(slozka, s))
                 .Where(f => { var fi = new FileInfo(f); return fi is { Exists: true, Length: > 44 }; }).ToList();
             VlnaStop.ZajistiSchuzku(slozka);
-            var docasny = Path.Combine(slozka, "." + Vystup + ".tmp");
             var v = Vycisti(stopy, docasny, prac, ct);
             // Délka vyčištěného zvuku musí odpovídat nahrávce
             if (m.DelkaSekund > 0 && Math.Abs(v.Sekund - m.DelkaSekund) > 3.0)
@@ -99,7 +99,7 @@ internal static class CisteniZvuku {
             return v;
         } finally {
             // Po přesunu už dočasný soubor neexistuje; po chybě z něj nezůstane polovičatý výsledek.
-            try { File.Delete(Path.Combine(slozka, "." + Vystup + ".tmp")); } catch { }
+            try { File.Delete(docasny); } catch { }
             try { Directory.Delete(prac, recursive: true); } catch { }
         }
     }
