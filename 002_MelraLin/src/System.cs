@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using WF = System.Windows.Forms;
 
 namespace MelraLin;
 
@@ -91,10 +90,10 @@ internal sealed class WinOkna : Jadro.IOkna
     {
         Native.PosliKlavesy(new[]
         {
-            Native.Klavesa(Native.VK_CONTROL, preruseno: false),
-            Native.Klavesa(Native.VK_V,       preruseno: false),
-            Native.Klavesa(Native.VK_V,       preruseno: true),
-            Native.Klavesa(Native.VK_CONTROL, preruseno: true),
+            Native.Klavesa(Native.VK_CONTROL, pustit: false),
+            Native.Klavesa(Native.VK_V,       pustit: false),
+            Native.Klavesa(Native.VK_V,       pustit: true),
+            Native.Klavesa(Native.VK_CONTROL, pustit: true),
         });
     }
 
@@ -152,7 +151,7 @@ internal sealed class KlavesnicovyHak : IDisposable
                     // Po dokončené zkratce se pošle neutrální klávesa, aby se držený modifikátor neprojevil samostatně.
                     if (Stav.Maskovat && Stav.PosledniDokoncilaZkratku)
                     {
-                        Native.PosliKlavesy(new[] { Native.Klavesa(VkMaska, preruseno: false), Native.Klavesa(VkMaska, preruseno: true) });
+                        Native.PosliKlavesy(new[] { Native.Klavesa(VkMaska, pustit: false), Native.Klavesa(VkMaska, pustit: true) });
                     }
                 }
                 else if (nahoru) akce = Stav.Nahoru(vk, ms);

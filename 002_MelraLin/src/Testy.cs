@@ -340,29 +340,29 @@ internal static class Testy
             }
 
             // Okno kamery: velikost, poloha v pracovní ploše, zavření a nové otevření.
-            Jadro.Nastaveni nk = new();
-            MelraLin.Video.KameraOkno kk = new(nk, () => { });
-            string? kch = null;
-            kk.Chyba += t => kch = t;
-            kk.Show();
+            Jadro.Nastaveni nastaveniKamery = new();
+            MelraLin.Video.KameraOkno kamera = new(nastaveniKamery, () => { });
+            string? chybaKamery = null;
+            kamera.Chyba += t => chybaKamery = t;
+            kamera.Show();
             // Kamera nabíhá déle; čeká se nejvýš osm vteřin, dokud nepřijde chyba.
-            for (int i = 0; i < 40 && kch == null; i++)
+            for (int i = 0; i < 40 && chybaKamery == null; i++)
             {
                 await Pockej(200);
             }
             Rect pl = SystemParameters.WorkArea;
-            log.Add($"kamera: {kk.ActualWidth}x{kk.ActualHeight} na {kk.Left},{kk.Top} (plocha {pl}), chyba: {kch ?? "žádná"}");
-            if (kk.ActualWidth != 200 || kk.Left < pl.Left || kk.Top + kk.ActualHeight > pl.Bottom)
+            log.Add($"kamera: {kamera.ActualWidth}x{kamera.ActualHeight} na {kamera.Left},{kamera.Top} (plocha {pl}), chyba: {chybaKamery ?? "žádná"}");
+            if (kamera.ActualWidth != 200 || kamera.Left < pl.Left || kamera.Top + kamera.ActualHeight > pl.Bottom)
             {
                 throw new Exception("kamera: špatná velikost nebo poloha");
             }
-            Uloz((FrameworkElement)kk.Content, Path.Combine(slozka, "kamera.png"), Brushes.White, 1);
-            kk.Close();
+            Uloz((FrameworkElement)kamera.Content, Path.Combine(slozka, "kamera.png"), Brushes.White, 1);
+            kamera.Close();
             await Pockej(1000);
-            MelraLin.Video.KameraOkno kk2 = new(nk, () => { });
-            kk2.Show();
+            MelraLin.Video.KameraOkno kameraZnovu = new(nastaveniKamery, () => { });
+            kameraZnovu.Show();
             await Pockej(500);
-            kk2.Close();
+            kameraZnovu.Close();
             await Pockej(500);
             log.Add("kamera: zavřít a znovu otevřít OK");
         }
@@ -958,8 +958,8 @@ internal static class Testy
             {
                 zvuk = MelraLin.Prepis.KontrolniZvuk.Cti(fs);
             }
-            float[] json = MelraLin.Prepis.KontrolniZvuk.Nacti();
-            Log($"kontrolní zvuk v exe: {json.Length / 16000.0:0.00} s");
+            float[] vestaveny = MelraLin.Prepis.KontrolniZvuk.Nacti();
+            Log($"kontrolní zvuk v exe: {vestaveny.Length / 16000.0:0.00} s");
             double delka = zvuk.Length / 16000.0;
             using MelraLin.Prepis.LokalniPrepis lp = new(model, cil, Jadro.VolbaPrepisu.Vlaken(fyz));
 
@@ -1030,13 +1030,13 @@ internal static class Testy
                 zdroj = MelraLin.Prepis.KontrolniZvuk.Cti(fs);
             }
             // Šestkrát kontrolní nahrávka, za každou vteřina ticha.
-            List<float> smicha = new();
+            List<float> spojene = new();
             for (int i = 0; i < 6; i++)
             {
-                smicha.AddRange(zdroj);
-                smicha.AddRange(new float[16000]);
+                spojene.AddRange(zdroj);
+                spojene.AddRange(new float[16000]);
             }
-            float[] a = Jadro.Wav.Prevzorkuj(smicha.ToArray(), 16000, 48000);
+            float[] a = Jadro.Wav.Prevzorkuj(spojene.ToArray(), 16000, 48000);
             string soubor = Jadro.ZivyPrepis.SouborSchuzky(slozka);
             bool diktuje = false;
             Jadro.ZivyPrepis p = new(soubor, () => true, x => lp.PrepisUseku(x), () => !diktuje, Log, TimeSpan.FromSeconds(5));
@@ -1138,8 +1138,8 @@ internal static class Testy
             {
                 kontrolni = MelraLin.Prepis.KontrolniZvuk.Cti(fs);
             }
-            float[] tony48 = Jadro.Wav.Prevzorkuj(kontrolni, 16000, 48000);
-            float[] tony441 = Jadro.Wav.Prevzorkuj(kontrolni, 16000, 44100);
+            float[] hlas48 = Jadro.Wav.Prevzorkuj(kontrolni, 16000, 48000);
+            float[] hlas441 = Jadro.Wav.Prevzorkuj(kontrolni, 16000, 44100);
             string tmp = Path.Combine(Path.GetTempPath(), "melralin-cisteni-" + Guid.NewGuid().ToString("N"));
             string zvuk = Path.Combine(tmp, "2026-10-24_09-00-00");
             Directory.CreateDirectory(zvuk);
@@ -1152,26 +1152,26 @@ internal static class Testy
             }
             for (int s = 3; s + 8 < 150; s += 20)
             {
-                for (int i = 0; i < tony48.Length; i++)
+                for (int i = 0; i < hlas48.Length; i++)
                 {
-                    mic[s * 48000 + i] += tony48[i] * 0.06f;
+                    mic[s * 48000 + i] += hlas48[i] * 0.06f;
                 }
             }
             // Počítač: hlas od 13. sekundy každých 20 s.
             float[] sys = new float[44100 * 150];
             for (int s = 13; s + 8 < 150; s += 20)
             {
-                for (int i = 0; i < tony441.Length; i++)
+                for (int i = 0; i < hlas441.Length; i++)
                 {
-                    sys[s * 44100 + i] += tony441[i] * 0.5f;
+                    sys[s * 44100 + i] += hlas441[i] * 0.5f;
                 }
             }
             // Ozvěna počítače v mikrofonu: o 0,3 s později a slabší.
             for (int s = 13; s + 8 < 150; s += 20)
             {
-                for (int i = 0; i < tony48.Length; i++)
+                for (int i = 0; i < hlas48.Length; i++)
                 {
-                    mic[s * 48000 + 14400 + i] += tony48[i] * 0.5f * 0.3f;
+                    mic[s * 48000 + 14400 + i] += hlas48[i] * 0.5f * 0.3f;
                 }
             }
             Zapis16(Path.Combine(zvuk, "mic.wav"), mic, 48000);
@@ -1212,9 +1212,9 @@ internal static class Testy
             }
 
             File.Copy(ciste, Path.Combine(slozka, "ciste.m4a"), true);
-            string loudnorm = MelraLin.Video.Ffmpeg.Spust(["-hide_banner", "-nostats", "-i", ciste,
+            string mereni = MelraLin.Video.Ffmpeg.Spust(["-hide_banner", "-nostats", "-i", ciste,
                 "-af", "ebur128=framelog=quiet", "-f", "null", "-"], TimeSpan.FromMinutes(2)).Vystup;
-            System.Text.RegularExpressions.MatchCollection m = System.Text.RegularExpressions.Regex.Matches(loudnorm, @"I:\s+(-?[\d.]+) LUFS");
+            System.Text.RegularExpressions.MatchCollection m = System.Text.RegularExpressions.Regex.Matches(mereni, @"I:\s+(-?[\d.]+) LUFS");
             double lufs = m.Count > 0 ? double.Parse(m[^1].Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) : double.NaN;
             Log($"hlasitost: {lufs:0.0} LUFS (cíl −18)");
             if (!(lufs > -20.5 && lufs < -15.5))
@@ -1234,12 +1234,12 @@ internal static class Testy
             if (model != null)
             {
                 using MelraLin.Prepis.LokalniPrepis lp = new(model, Uloziste.SlozkaModelu(model), Jadro.VolbaPrepisu.Vlaken(MelraLin.Prepis.Pocitac.FyzickychJader()));
-                float[] i16;
+                float[] ciste16k;
                 using (FileStream fs = File.OpenRead(Path.Combine(slozka, "ciste-16k.wav")))
                 {
-                    i16 = MelraLin.Prepis.KontrolniZvuk.Cti(fs);
+                    ciste16k = MelraLin.Prepis.KontrolniZvuk.Cti(fs);
                 }
-                string p = await lp.Prepis(i16.AsSpan(32000, 144000).ToArray());
+                string p = await lp.Prepis(ciste16k.AsSpan(32000, 144000).ToArray());
                 double shoda = Jadro.KontrolaPrepisu.Shoda("Dobrý den, tady Ave Lišta. Dneska jsem ujel 600 kilometrů a večer si dám kuřecí maso s rýží.", p);
                 Log($"přepis vyčištěného hlasu: shoda {shoda:0.00} („{p}“)");
                 if (shoda < 0.6)
