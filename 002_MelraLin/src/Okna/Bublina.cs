@@ -114,7 +114,7 @@ public sealed class Bublina : Window
             y = r.Top + (int)Math.Round(vz * zoom) - vyska / 2;
         }
         Native.SetWindowPos(hBubliny, nint.Zero, x, y, sirka, vyska,
-            20u);                                                      // SWP_NOZORDER | SWP_NOACTIVATE
+            Native.SWP_NOZORDER | Native.SWP_NOACTIVATE);
     }
 
     public Bublina()
@@ -140,7 +140,7 @@ public sealed class Bublina : Window
     private void NastavStyl(object sender, EventArgs e)
     {
         var h = new WindowInteropHelper(this).Handle;
-        Native.SetWindowLong(h, -20, Native.GetWindowLong(h, -20) | 0x08000000 | 0x80);   // GWL_EXSTYLE
+        Native.SetWindowLong(h, Native.GWL_EXSTYLE, Native.GetWindowLong(h, Native.GWL_EXSTYLE) | Native.WS_EX_NOACTIVATE | Native.WS_EX_TOOLWINDOW);
     }
 
     private void PriZmeneVelikosti(object sender, SizeChangedEventArgs e) { if (Owner is Lista l) Umisti(l); }

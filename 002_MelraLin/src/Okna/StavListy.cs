@@ -1,4 +1,3 @@
-using MelraLin.Jadro;
 namespace MelraLin.Okna;
 
 /// <summary>Stav nahrávací lišty.</summary>
