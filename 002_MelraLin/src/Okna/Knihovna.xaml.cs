@@ -152,7 +152,7 @@ public partial class Knihovna : Window
         Cisteni.Visibility = c == null ? Visibility.Collapsed : Visibility.Visible;
         CisteniText.Text = c == StavCisteni.Vycisteno ? "Vyčištěno"
             : c == StavCisteni.Cisti ? "Čistí se…" : "Původní zvuk";
-        CisteniIkona.Text = c == StavCisteni.Vycisteno ? "\uE73E" : c == StavCisteni.Cisti ? "\uE895" : "\uE767";
+        CisteniIkona.Text = c == StavCisteni.Vycisteno ? Fajfka : c == StavCisteni.Cisti ? "\uE895" : "\uE767";
         CisteniText.Foreground = CisteniIkona.Foreground = (Brush)FindResource(
             c is StavCisteni.Vycisteno or StavCisteni.Cisti ? "Text" : "Sedy");
         Cisteni.ToolTip = c == StavCisteni.Vycisteno ? "Vyčištěný zvuk (bez ozvěny, šumu a ostrých výšek)"
@@ -349,7 +349,7 @@ public partial class Knihovna : Window
     }
 
     /// <summary>Kde ta nahrávka leží (jen když je člověk ve víc organizacích).</summary>
-    (string druh, string orgId)? KdePolozka(Polozka? p)
+    (string klic, string orgId)? KdePolozka(Polozka? p)
     {
         if (presun == null || p == null || presun.Organizace().Count < 2) return null;
         var moje = presun.Moje();
@@ -364,7 +364,7 @@ public partial class Knihovna : Window
     {
         cil.Items.Clear();
         if (KdePolozka(p) is not { } misto || presun == null) return;
-        var (druh, kde) = misto;
+        var (klic, kde) = misto;
         foreach (var org in presun.Organizace())
         {
             var mi = new MenuItem { Header = org.Nazev, IsCheckable = false, IsChecked = org.Id == kde };
@@ -372,7 +372,7 @@ public partial class Knihovna : Window
             mi.Click += async (_, _) =>
             {
                 if (orgId == kde) return;
-                var chyba = await presun.Presun(druh, orgId);
+                var chyba = await presun.Presun(klic, orgId);
                 if (chyba != null) MessageBox.Show(this, chyba, "Nepřesunuto");
                 else { await Nacti(); Ukaz(Seznam.SelectedItem as Polozka); }
             };
@@ -433,10 +433,10 @@ public partial class Knihovna : Window
                 var odkaz = File.Exists(odkazSoubor) ? File.ReadAllText(odkazSoubor).Trim() : null;
                 double.TryParse(File.Exists(delkaSoubor) ? File.ReadAllText(delkaSoubor) : "",
                     System.Globalization.CultureInfo.InvariantCulture, out var delka);
-                var prerusena = !File.Exists(delkaSoubor) && odkaz == null &&
+                var rozpracovana = !File.Exists(delkaSoubor) && odkaz == null &&
                                 DateTime.Now - File.GetLastWriteTime(cesta) < TimeSpan.FromSeconds(30);
                 var chyba = File.Exists(cesta + ".chyba") ? File.ReadAllText(cesta + ".chyba").Trim() : null;
-                var stav = prerusena ? "nahrava-se"
+                var stav = rozpracovana ? "nahrava-se"
                     : odkaz != null ? "" : chyba != null ? "neodeslano"
                     : File.Exists(cesta + ".odeslat") ? "odesila-se" : "neodeslano";
                 vysledek.Add(new Polozka
@@ -450,8 +450,8 @@ public partial class Knihovna : Window
                     Delka = delka,
                     Odkaz = string.IsNullOrEmpty(odkaz) ? null : odkaz,
                     ZivyPrepis = ZivyPrepis.SouborVidea(cesta),
-                    Cisteni = prerusena ? null : ZvukVidea.Stav(cesta),
-                    CistyZvuk = prerusena ? null : ZvukVidea.Hotovy(cesta),
+                    Cisteni = rozpracovana ? null : ZvukVidea.Stav(cesta),
+                    CistyZvuk = rozpracovana ? null : ZvukVidea.Hotovy(cesta),
                 });
             }
             catch { }
@@ -1084,8 +1084,7 @@ public partial class Knihovna : Window
     {
         if (sdileni == null || stavSdileni is not { } st || sdilenaNahravka is not { } co) return;
         var (typ, id, kdo) = co;
-        var tlacitko = TlSdilet;
-        var m = new ContextMenu { PlacementTarget = tlacitko, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
+        var m = new ContextMenu { PlacementTarget = TlSdilet, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
         if (st.Clenove.Count == 0)
             m.Items.Add(new MenuItem { Header = "V organizaci nikdo další není", IsEnabled = false });
         foreach (var c in st.Clenove)
@@ -1441,7 +1440,7 @@ public partial class Knihovna : Window
             {
                 using var cteni = new NAudio.Wave.AudioFileReader(soubor);
                 var kanaly = Math.Max(1, cteni.WaveFormat.Channels);
-                var pocitadlo = new Vlna.Pocitadlo(cteni.Length / 4 / kanaly, 160);
+                var pocitadlo = new Vlna.Pocitadlo(cteni.Length / 4 / kanaly, Vlna.Useku);
                 var buf = new float[cteni.WaveFormat.SampleRate * kanaly];
                 var mono = new float[buf.Length / kanaly];
                 int precteno;
@@ -1483,7 +1482,7 @@ public partial class Knihovna : Window
         var sirka = Osa.ActualWidth;
         var vyska = Osa.ActualHeight;
         if (sirka <= 0 || vyska <= 0) return;
-        var hodnoty = vlna ?? Enumerable.Repeat(0.08f, 160).ToArray();   // bez obálky plochá čára
+        var hodnoty = vlna ?? Enumerable.Repeat(0.08f, Vlna.Useku).ToArray();   // bez obálky plochá čára
         var pocet = Math.Max(1, Math.Min(hodnoty.Length, (int)(sirka / 3)));
         var krok = sirka / pocet;
         var sloupec = Math.Max(1, krok - 1.2);

@@ -190,19 +190,19 @@ internal static class MistniWeb
 	}
 
 	/// <summary>Kopie (nebo pevný odkaz) nahrávky pod jejím skutečným jménem v dočasné složce.</summary>
-	public static string Pojmenovany(string a, string nazev, string id)
+	public static string Pojmenovany(string zdroj, string nazev, string id)
 	{
 		string slozka = Path.Combine(Path.GetTempPath(), "melralin-sdileni", string.Concat(id.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)));
-		string cil = Path.Combine(slozka, JmenoSouboru(nazev) + Path.GetExtension(a));
+		string cil = Path.Combine(slozka, JmenoSouboru(nazev) + Path.GetExtension(zdroj));
 		try
 		{
-			if (File.Exists(cil) && new FileInfo(cil).Length == new FileInfo(a).Length) return cil;
+			if (File.Exists(cil) && new FileInfo(cil).Length == new FileInfo(zdroj).Length) return cil;
 			try { Directory.Delete(slozka, true); } catch { }
 			Directory.CreateDirectory(slozka);
-			if (!CreateHardLink(cil, a, 0)) File.Copy(a, cil, true);
-			return File.Exists(cil) ? cil : a;
+			if (!CreateHardLink(cil, zdroj, 0)) File.Copy(zdroj, cil, true);
+			return File.Exists(cil) ? cil : zdroj;
 		}
-		catch { return a; }
+		catch { return zdroj; }
 	}
 
 	[System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true)]
