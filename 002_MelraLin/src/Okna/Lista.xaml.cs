@@ -72,13 +72,13 @@ public partial class Lista : Window
 
     // Hlídání myši nad lištou a odložené sbalení.
     private readonly DispatcherTimer hlidaniMysi = new() { Interval = System.TimeSpan.FromMilliseconds(60) };
-    private readonly DispatcherTimer sbalitPozdeji = new() { Interval = System.TimeSpan.FromSeconds(0.12) };
+    private readonly DispatcherTimer sbalitPozdeji = new() { Interval = System.TimeSpan.FromSeconds(ZpozdeniSbaleni) };
     private bool mysNad;
     private bool tahne;
     private bool menuOtevrene;
     // Animace panelu: (šířka, měřítko, průhlednost vln a tlačítek, průhlednost vnitřku).
-    private (double vod, double poc, double vlny, double text) panel = (98, 1, 1, 1);
-    private (double vod, double poc, double vlny, double text) animOd, animDo;
+    private (double sirka, double meritko, double vlny, double text) panel = (98, 1, 1, 1);
+    private (double sirka, double meritko, double vlny, double text) animOd, animDo;
     private double animTrvani;
     private readonly Stopwatch animPanelu = new();
     private System.Action? poAnimaci;
@@ -243,15 +243,15 @@ public partial class Lista : Window
         }
 
         double meritko = Native.Meritko(s);
-        MelraLin.Jadro.Obdelnik plochaTeda = Plocha(s);
-        (int levoTeda, int nahoreTeda) = UmisteniListy.PolohaUHrany(plochaTeda, meritko, sirka, vyska, hranaTed, podelTed);
+        MelraLin.Jadro.Obdelnik plochaPx = Plocha(s);
+        (int levoPx, int nahorePx) = UmisteniListy.PolohaUHrany(plochaPx, meritko, sirka, vyska, hranaTed, podelTed);
         // Poloha i rozměr v pixelech monitoru.
-        Native.SetWindowPos(hwnd, IntPtr.Zero, levoTeda, nahoreTeda,
+        Native.SetWindowPos(hwnd, IntPtr.Zero, levoPx, nahorePx,
             (int)System.Math.Round(sirka * meritko), (int)System.Math.Round(vyska * meritko),
             Native.SWP_NOACTIVATE | Native.SWP_NOZORDER);
         obrazovka = s;
         plochaPouzita = s.WorkingArea;
-        podelTed = vodor ? (double)(levoTeda - plochaTeda.X) / meritko : (double)(nahoreTeda - plochaTeda.Y) / meritko;
+        podelTed = vodor ? (double)(levoPx - plochaPx.X) / meritko : (double)(nahorePx - plochaPx.Y) / meritko;
         bublina?.Umisti(this);
         if (bublinaNajeti?.IsVisible == true)
         {
@@ -422,7 +422,7 @@ public partial class Lista : Window
                 panel = (30, 0.25, 0, 0);
                 AnimujPanel((cilSirka, 1, 1, 1), 0.30);
             }
-            else if (System.Math.Abs(panel.vod - cilSirka) > 0.1 || panel.poc < 1 || panel.vlny < 1 || panel.text < 1)
+            else if (System.Math.Abs(panel.sirka - cilSirka) > 0.1 || panel.meritko < 1 || panel.vlny < 1 || panel.text < 1)
             {
                 // Jinak se panel plynule dorovná na cílový tvar.
                 obalka.Vynuluj();
@@ -459,9 +459,8 @@ public partial class Lista : Window
         Prekresli(cist: false);
 
         // Polohu přepočítat jen když se geometrie skutečně změnila.
-        bool fr = zmenaGeometrie;
-        System.Windows.Forms.Screen? fs = zmenaGeometrie && jePanel ? (obrazovka ?? Native.ObrazovkaMyse()) : null;
-        Prizpusob(fr, fs);
+        System.Windows.Forms.Screen? kam = zmenaGeometrie && jePanel ? (obrazovka ?? Native.ObrazovkaMyse()) : null;
+        Prizpusob(zmenaGeometrie, kam);
 
         AktualizujSbaleni();
     }
@@ -483,14 +482,13 @@ public partial class Lista : Window
             return;
         bool vodor = PolohaPanelu.Vodorovne(hranaTed);
         double sirka = 98;
-        double ofset = panel.vod;
+        double sirkaTed = panel.sirka;
 
         // Pruh se stahuje k prostředku, tlačítka drží u jeho konců.
-        double plocha = sirka;
-        double crop = (plocha - ofset) / 2;
-        Pruh.Margin = vodor ? new Thickness(crop + 0.5, 0.5, crop + 0.5, 0.5) : new Thickness(0.5, crop + 0.5, 0.5, crop + 0.5);
-        double linka = crop + 3;                    // od vnějšího okraje
-        double vnejsi = crop + ofset - 3 - 24;      // tlačítko 24
+        double orez = (sirka - sirkaTed) / 2;
+        Pruh.Margin = vodor ? new Thickness(orez + 0.5, 0.5, orez + 0.5, 0.5) : new Thickness(0.5, orez + 0.5, 0.5, orez + 0.5);
+        double linka = orez + 3;                    // od vnějšího okraje
+        double vnejsi = orez + sirkaTed - 3 - 24;   // tlačítko 24
 
         Canvas.SetLeft(TlPauza, vodor ? linka : 3);
         Canvas.SetTop(TlPauza, vodor ? 3 : linka);
@@ -498,11 +496,11 @@ public partial class Lista : Window
         Canvas.SetTop(TlStop, vodor ? 3 : vnejsi);
         double pruhlednost = TlStop.Opacity = VlnyPanel.Opacity = panel.vlny;
         TlPauza.Opacity = pruhlednost;
-        Meritko.ScaleX = Meritko.ScaleY = panel.poc;
+        Meritko.ScaleX = Meritko.ScaleY = panel.meritko;
         Vnitrek.Opacity = panel.text;
     }
 
-    private void AnimujPanel((double vod, double poc, double vlny, double text) cil, double trvani, System.Action? potom = null)
+    private void AnimujPanel((double sirka, double meritko, double vlny, double text) cil, double trvani, System.Action? potom = null)
     {
         CompositionTarget.Rendering -= KrokPanelu;
         animOd = panel;
@@ -539,16 +537,16 @@ public partial class Lista : Window
             return u * u * (3 - 2 * u);
         }
 
-        bool vysouvani = animDo.poc > animOd.poc || animDo.text > animOd.text;
-        double vodner = (animDo.poc == animOd.poc && animDo.text == animOd.text && animDo.vlny == animOd.vlny)
+        bool vysouvani = animDo.meritko > animOd.meritko || animDo.text > animOd.text;
+        double fazeSirky = (animDo.meritko == animOd.meritko && animDo.text == animOd.text && animDo.vlny == animOd.vlny)
             ? Hladce(x, 0, 1)
             : (vysouvani ? Hladce(x, 0.20, 1) : Hladce(x, 0, 0.70));
-        double kont = vysouvani ? 1 - System.Math.Pow(1 - Hladce(x, 0, 0.55), 2) : Hladce(x, 0.45, 1);
+        double fazeMeritka = vysouvani ? 1 - System.Math.Pow(1 - Hladce(x, 0, 0.55), 2) : Hladce(x, 0.45, 1);
         double prech = vysouvani ? Hladce(x, 0.45, 1) : Hladce(x, 0, 0.40);
         double text = vysouvani ? Hladce(x, 0, 0.25) : Hladce(x, 0.75, 1);
         panel = (
-            animOd.vod + (animDo.vod - animOd.vod) * vodner,
-            animOd.poc + (animDo.poc - animOd.poc) * kont,
+            animOd.sirka + (animDo.sirka - animOd.sirka) * fazeSirky,
+            animOd.meritko + (animDo.meritko - animOd.meritko) * fazeMeritka,
             animOd.vlny + (animDo.vlny - animOd.vlny) * prech,
             animOd.text + (animDo.text - animOd.text) * text
         );
@@ -650,12 +648,12 @@ public partial class Lista : Window
         }
 
         // Sloupečky podle nejnovější úrovně, kreslené uprostřed plochy.
-        Canvas panel = VlnyDiktat;
+        Canvas plocha = VlnyDiktat;
         double u = historie.Count > 0 ? historie.Last!.Value : 0;
         const int pocet = 11;
         const int stred = pocet / 2;
-        double cx = panel.Width / 2;
-        double cy = panel.Height / 2;
+        double cx = plocha.Width / 2;
+        double cy = plocha.Height / 2;
 
         for (int i = 0; i < pocet; i++)
         {
@@ -673,7 +671,7 @@ public partial class Lista : Window
             };
             Canvas.SetLeft(sloupec, cx - sirka / 2);
             Canvas.SetTop(sloupec, cy + x - 1);
-            panel.Children.Add(sloupec);
+            plocha.Children.Add(sloupec);
         }
     }
 
@@ -814,7 +812,7 @@ public partial class Lista : Window
         CompositionTarget.Rendering -= KrokAnimace;
         animace.Reset();
         Telo.Clip = null;
-        Sbalena_.Visibility = sbalit ? Visibility.Visible : Visibility.Collapsed;
+        SbalenaLista.Visibility = sbalit ? Visibility.Visible : Visibility.Collapsed;
         Telo.Visibility = sbalit ? Visibility.Hidden : Visibility.Visible;
 
         if (sbalit)
@@ -840,7 +838,7 @@ public partial class Lista : Window
     private void KrokAnimace(object? sender, System.EventArgs e)
     {
         double aktualni = Telo.ActualWidth;
-        double labelVyska = Telo.ActualHeight;
+        double vyskaTela = Telo.ActualHeight;
         double x = System.Math.Min(1, animace.Elapsed.TotalSeconds / DelkaAnimace);
         if (x >= 1 || Sbalena || aktualni <= 0)
         {
@@ -851,12 +849,12 @@ public partial class Lista : Window
         }
         double t = x * x * (3 - 2 * x);
         double cilSirka = System.Math.Min(SirkaSbalene, aktualni);
-        double cilVyska = System.Math.Min(VyskaSbalene, labelVyska);
+        double cilVyska = System.Math.Min(VyskaSbalene, vyskaTela);
         double aktSirka = cilSirka + (aktualni - cilSirka) * t;
-        double aktVyska = cilVyska + (labelVyska - cilVyska) * t;
+        double aktVyska = cilVyska + (vyskaTela - cilVyska) * t;
         double vnitrni = aktualni - 2 * (1 - t);
         double korner = System.Math.Min(Telo.CornerRadius.TopLeft, System.Math.Min(aktSirka, aktVyska) / 2);
-        Telo.Clip = new RectangleGeometry(new Rect(vnitrni - aktSirka, (labelVyska - aktVyska) / 2, aktSirka, aktVyska), korner, korner);
+        Telo.Clip = new RectangleGeometry(new Rect(vnitrni - aktSirka, (vyskaTela - aktVyska) / 2, aktSirka, aktVyska), korner, korner);
     }
 
     private void Menu_Closed(object sender, RoutedEventArgs e)

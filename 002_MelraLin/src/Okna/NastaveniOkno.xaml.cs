@@ -193,8 +193,8 @@ namespace MelraLin.Okna
             Chyba.Visibility = Visibility.Collapsed;
             if (prihlasen) StavKodu.Text = text;
             // E-mail z nastavení předvyplníme jen v době, kdy zadáváme nový (po odhlášení).
-            if (!prihlasen && string.IsNullOrEmpty(Email.Text) && o?.Nastaveni.Email is { Length: > 0 } dny)
-                Email.Text = dny;
+            if (!prihlasen && string.IsNullOrEmpty(Email.Text) && o?.Nastaveni.Email is { Length: > 0 } ulozeny)
+                Email.Text = ulozeny;
         }
 
         /// <summary>Přepne na krok zadání kódu z e-mailu.</summary>
@@ -255,19 +255,19 @@ namespace MelraLin.Okna
             KodEmail.IsEnabled = false;
             var email = Email.Text.Trim();
             Zprava("Ověřuji…");
-            var (ok, chyba) = await o.OverEmail(email, cisly);
+            var (ok, text) = await o.OverEmail(email, cisly);
             zaneprazdneno = false;
             KodEmail.IsEnabled = true;
             if (ok)
             {
-                NastavPrihlasen(true, chyba);
+                NastavPrihlasen(true, text);
                 NactiOrg();
             }
             else
             {
                 KodEmail.Clear();
                 KodEmail.Focus();
-                Zprava(chyba);
+                Zprava(text);
             }
         }
 

@@ -11,10 +11,8 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 using System.Windows.Threading;
 using MelraLin.Jadro;
-using BrushesW = System.Windows.Media.Brushes;
 
 namespace MelraLin.Okna
 {
@@ -395,12 +393,12 @@ namespace MelraLin.Okna
             {
                 try
                 {
-                    var delka = e.Message.Split("\n\n", 2, StringSplitOptions.None);
+                    var casti = e.Message.Split("\n\n", 2, StringSplitOptions.None);
                     switch (e.Kind)
                     {
                         case CoreWebView2ScriptDialogKind.Confirm:
                         case CoreWebView2ScriptDialogKind.Beforeunload:
-                            if (Potvrzeni.Zeptej(this, delka[0], delka.Length > 1 ? delka[1] : "", "OK", "Zrušit"))
+                            if (Potvrzeni.Zeptej(this, casti[0], casti.Length > 1 ? casti[1] : "", "OK", "Zrušit"))
                             {
                                 e.Accept();
                             }
@@ -414,7 +412,7 @@ namespace MelraLin.Okna
                             }
                             break;
                         default:
-                            Vstup.Oznam(this, delka[0], delka.Length > 1 ? delka[1] : "");
+                            Vstup.Oznam(this, casti[0], casti.Length > 1 ? casti[1] : "");
                             e.Accept();
                             break;
                     }
@@ -456,11 +454,11 @@ namespace MelraLin.Okna
             {
                 return;
             }
-            var o = MistniWeb.Otisk();
-            if (o != otisk)
+            var aktualni = MistniWeb.Otisk();
+            if (aktualni != otisk)
             {
                 bool prvni = otisk.Length == 0;
-                otisk = o;
+                otisk = aktualni;
                 if (!prvni)
                 {
                     Udalost(new { typ = "fronta" });
