@@ -40,8 +40,8 @@ public static class Formaty
     {
         if (!string.IsNullOrEmpty(zacatek)
             && DateTime.TryParse(zacatek, CultureInfo.InvariantCulture,
-                DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeLocal, out var vybrano))
-            return vybrano.ToLocalTime();
+                DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeLocal, out var odZacatku))
+            return odZacatku.ToLocalTime();
         // Čas z prvních 19 znaků klíče.
         if (id.Length >= 19
             && DateTime.TryParseExact(id[..19], "yyyy-MM-dd_HH-mm-ss",

@@ -9,7 +9,7 @@ public sealed class KlavesaDiktovani
 
     private const long StaraKlavesa = 5000; // ms
 
-    private int[][] zkratka = { new[] { 0xA5 } };
+    private int[][] zkratka = { new[] { VirtualniKlavesy.RAlt } };
     private readonly Dictionary<int, long> drzene = new();
 
     public bool Maskovat { get; set; } = true;

@@ -36,7 +36,7 @@ public sealed record PrikazVidea(
         string retezec;
 
         // šířka výstupu nejvýš 1920, rozměry sudé
-        var cesta = $"scale=w='trunc(min(1920,iw)/2)*2':h=-2,format={FormatProKoder(Koder)}";
+        var skalovani = $"scale=w='trunc(min(1920,iw)/2)*2':h=-2,format={FormatProKoder(Koder)}";
 
         if (Snimani == Snimani.Displej)
         {
@@ -45,17 +45,17 @@ public sealed record PrikazVidea(
                 "-f", "lavfi", "-i",
                 $"ddagrab=output_idx={VystupObrazovky}:framerate={Fps}:draw_mouse=1",
             ]);
-            retezec = $"hwdownload,format=bgra,{cesta}";
+            retezec = $"hwdownload,format=bgra,{skalovani}";
         }
         else if (Snimani == Snimani.Okna)
         {
-            var (vysljna, vyslov) = RozmerVidea.Vystup(Sirka, Vyska);
+            var (sirkaVystupu, vyskaVystupu) = RozmerVidea.Vystup(Sirka, Vyska);
             if (RouraObrazu is null) // kontrakt, ne vstup uživatele
                 throw new ArgumentException("chybí roura obrazu");
             // okno se zmenší do výstupního rozměru a doplní černou
             retezec =
-                $"scale={vysljna}:{vyslov}:force_original_aspect_ratio=decrease:flags=bicubic," +
-                $"pad={vysljna}:{vyslov}:(ow-iw)/2:(oh-ih)/2:black,setsar=1," +
+                $"scale={sirkaVystupu}:{vyskaVystupu}:force_original_aspect_ratio=decrease:flags=bicubic," +
+                $"pad={sirkaVystupu}:{vyskaVystupu}:(ow-iw)/2:(oh-ih)/2:black,setsar=1," +
                 $"format={FormatProKoder(Koder)}";
         }
         else
@@ -70,7 +70,7 @@ public sealed record PrikazVidea(
                 "-video_size", $"{Sirka}x{Vyska}",
                 "-i", "desktop",
             ]);
-            retezec = cesta;
+            retezec = skalovani;
         }
 
         // oba zvuky jako syrové s16le mono

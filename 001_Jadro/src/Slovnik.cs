@@ -29,7 +29,7 @@ public static class Slovnik
     /// </summary>
     public static string Oprav(string text, IEnumerable<Oprava> pravidla)
     {
-        var cily = text;
+        var opraveny = text;
         // Nejdřív delší fráze – aby je kratší pravidla nerozbila.
         foreach (var o in pravidla.OrderByDescending(p => p.Z.Length))
         {
@@ -38,7 +38,7 @@ public static class Slovnik
             if (slova.Length == 0) continue;
             var rx = new Regex(@"(?<![\p{L}\p{N}])" + string.Join(@"\s+", slova) + @"(?![\p{L}\p{N}])",
                                RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
-            cily = rx.Replace(cily, m =>
+            opraveny = rx.Replace(opraveny, m =>
             {
                 // Když fráze začínala velkým písmenem, nahrazení taky drž.
                 var kus = o.Na;
@@ -47,7 +47,7 @@ public static class Slovnik
                 return kus;
             });
         }
-        return cily;
+        return opraveny;
     }
 
     /// <summary>

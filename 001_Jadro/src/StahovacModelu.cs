@@ -53,13 +53,13 @@ public sealed class StahovacModelu
 
             try { File.Delete(znacka); } catch { }
             var part = cil + ".part"; long zaklad = hotovo;
-            void Ke(long n) => Krok(zaklad + n);
+            void KrokSouboru(long n) => Krok(zaklad + n);
 
             bool ok = false;
             for (int pokus = 0; pokus < 4 && !ok; pokus++)
             {
                 ct.ThrowIfCancellationRequested();
-                try { ok = await StahniSoubor(s, part, Ke, log, ct); }
+                try { ok = await StahniSoubor(s, part, KrokSouboru, log, ct); }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
                 catch (Exception e) { log?.Invoke($"model {s.Nazev}: pokus {pokus + 1} selhal ({e.Message})"); }
                 if (!ok && pokus < 3) await Task.Delay(TimeSpan.FromSeconds(2 << pokus), ct);

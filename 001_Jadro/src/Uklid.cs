@@ -39,9 +39,8 @@ public sealed class Uklid
 var schuzky = Path.Combine(koren, "schuzky");
 		if (Directory.Exists(schuzky))
 		{
-			foreach (var slozkaRaw in Directory.GetDirectories(schuzky))
+			foreach (var slozka in Directory.GetDirectories(schuzky))
 			{
-				var slozka = slozkaRaw;
 				var m = MetadataSchuzky.Nacti(slozka);
 				if (m is null || m.Soukroma || !m.Odeslano) continue; // nedoposlané nesmaže nikdy
 				var datum = Formaty.CasNahravky(m.Id.Length > 0 ? m.Id : Path.GetFileName(slozka), m.Zacatek);
@@ -72,8 +71,7 @@ var videa = Path.Combine(koren, "videa");
 var odkaz = Precti(video + ".odkaz");
 				if (odkaz is null || !odkaz.StartsWith("https://")) continue;
 
-				var souborVidea = video;
-				if (CekaVideo(souborVidea, Ted.ToUniversalTime())) continue;
+				if (CekaVideo(video, Ted.ToUniversalTime())) continue;
 
 				if (!VideoNaServeru(odkaz)) continue;
 				if (Smaz(video) is { } v)

@@ -39,26 +39,25 @@ public static class VlnaMluvci
     /// mluvčího (0 mikrofon, 1 systém). Mix, je-li zvlášť, vlnu doladí po mluvčích.</summary>
     public static Vysledek? Spocitej(float[]? mic, float[]? sys, float[]? mix, double delka)
     {
-        int UK = Useku;
         var mereni = new List<float[]>();
-        if (mic != null && mic.Length == UK) mereni.Add(mic);
-        if (sys != null && sys.Length == UK) mereni.Add(sys);
+        if (mic != null && mic.Length == Useku) mereni.Add(mic);
+        if (sys != null && sys.Length == Useku) mereni.Add(sys);
         var dva = mereni.Count == 2;
         if (mereni.Count == 0 && mix is { Length: Useku }) mereni.Add(mix);
         if (mereni.Count == 0 || delka <= 0.5) return null;
-        int okno = Math.Max(UK / 12, (int)(180.0 / (delka / UK)));
-        var mluvci = new byte[UK];
-        float[] vlna = new float[UK];
+        int okno = Math.Max(Useku / 12, (int)(180.0 / (delka / Useku)));
+        var mluvci = new byte[Useku];
+        float[] vlna = new float[Useku];
         if (dva)
         {
             float[] druha = Srovnej(mereni[1], okno);
-            var volne = Enumerable.Range(0, UK).Where(i => druha[i] < PrahDruhe).ToList();
-            float[] odChrapuni = Srovnej(volne.Select(i => mereni[0][i]).ToList(), Math.Max(1, okno * volne.Count / UK));
-            for (int i = 0; i < UK; i++) { mluvci[i] = 1; vlna[i] = druha[i]; }
+            var volne = Enumerable.Range(0, Useku).Where(i => druha[i] < PrahDruhe).ToList();
+            float[] prvni = Srovnej(volne.Select(i => mereni[0][i]).ToList(), Math.Max(1, okno * volne.Count / Useku));
+            for (int i = 0; i < Useku; i++) { mluvci[i] = 1; vlna[i] = druha[i]; }
             for (int k = 0; k < volne.Count; k++)
             {
                 int i = volne[k];
-                if (odChrapuni[k] > druha[i]) { mluvci[i] = 0; vlna[i] = odChrapuni[k]; }
+                if (prvni[k] > druha[i]) { mluvci[i] = 0; vlna[i] = prvni[k]; }
             }
         }
         else vlna = Srovnej(mereni[0], okno);
@@ -66,9 +65,9 @@ public static class VlnaMluvci
         {
             for (int mluv = 0; mluv < (dva ? 2 : 1); mluv++)
             {
-                var idx = Enumerable.Range(0, UK).Where(i => !dva || mluvci[i] == mluv).ToList();
+                var idx = Enumerable.Range(0, Useku).Where(i => !dva || mluvci[i] == mluv).ToList();
                 if (idx.Count == 0) continue;
-                float[] m = Srovnej(idx.Select(i => mix[i]).ToList(), Math.Max(1, okno * idx.Count / UK));
+                float[] m = Srovnej(idx.Select(i => mix[i]).ToList(), Math.Max(1, okno * idx.Count / Useku));
                 for (int k = 0; k < idx.Count; k++) { int i = idx[k]; vlna[i] = Math.Min(m[k], vlna[i] * 2f + 0.05f); }
             }
         }

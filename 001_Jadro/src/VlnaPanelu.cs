@@ -15,8 +15,8 @@ public static class VlnaPanelu
 
     public static int PasmoCarky(int i)
     {
-        int[] prc = [1, 0, 2, 3, 4, 5];
-        return prc[Math.Min(Math.Abs(i - 5), prc.Length - 1)];
+        int[] pasma = [1, 0, 2, 3, 4, 5];
+        return pasma[Math.Min(Math.Abs(i - 5), pasma.Length - 1)];
     }
 
     // hranice pásem v binech, logaritmicky od OdHz do DoHz
@@ -27,16 +27,16 @@ public static class VlnaPanelu
         .ToArray();
 
     // výkony pásem v dB a jejich součet, škálované na střední výkon rámce
-    public static (double[] Db, double Kromeze) DbPasem(ReadOnlySpan<float> x, double fs)
+    public static (double[] Db, double SoucetDb) DbPasem(ReadOnlySpan<float> x, double fs)
     {
         var nula = new double[Pasem];
         for (var i = 0; i < Pasem; i++) nula[i] = -140;
         if (x.Length != N)
             throw new ArgumentException("rámec musí mít " + N + " vzorků");
-        var sucet = 0.0;
-        foreach (var v in x) sucet += (double)v * v;
-        sucet /= N;
-        if (sucet <= 1e-14)
+        var stredniVykon = 0.0;
+        foreach (var v in x) stredniVykon += (double)v * v;
+        stredniVykon /= N;
+        if (stredniVykon <= 1e-14)
             return (nula, -140);
 
         var re = new double[N];
@@ -57,24 +57,24 @@ public static class VlnaPanelu
 
         var hrany = Hrany(fs);
         var db = new double[Pasem];
-        var kmeze = 0.0;
+        var soucetPasem = 0.0;
         for (var i = 0; i < Pasem; i++)
         {
             var b = 0.0;
             for (var k = hrany[i]; k < Math.Max(hrany[i] + 1, hrany[i + 1]); k++)
                 b += vykon[k];
-            var vykonPasem = sucet * b / celkem;
-            kmeze += vykonPasem;
+            var vykonPasem = stredniVykon * b / celkem;
+            soucetPasem += vykonPasem;
             db[i] = 10 * Math.Log10(vykonPasem + 1e-14);
         }
-        return (db, 10 * Math.Log10(kmeze + 1e-14));
+        return (db, 10 * Math.Log10(soucetPasem + 1e-14));
     }
 
     // pod bránou nuly, jinak dB mezi DoleDb a NahoreDb na 0..1
     public static double[] VyskyRamce(ReadOnlySpan<float> x, double fs)
     {
-        var (db, sumak) = DbPasem(x, fs);
-        if (sumak < BranaDb) return new double[Pasem];
+        var (db, soucetDb) = DbPasem(x, fs);
+        if (soucetDb < BranaDb) return new double[Pasem];
         return db.Select(d => Math.Clamp((d - DoleDb) / (NahoreDb - DoleDb), 0, 1)).ToArray();
     }
 
@@ -109,12 +109,12 @@ public static class VlnaPanelu
                 {
                     var a = zac + k;
                     var b = a + len / 2;
-                    var convertc = re[b] * wc - im[b] * ws;
-                    var converts = re[b] * ws + im[b] * wc;
-                    re[b] = re[a] - convertc;
-                    im[b] = im[a] - converts;
-                    re[a] += convertc;
-                    im[a] += converts;
+                    var tr = re[b] * wc - im[b] * ws;
+                    var ti = re[b] * ws + im[b] * wc;
+                    re[b] = re[a] - tr;
+                    im[b] = im[a] - ti;
+                    re[a] += tr;
+                    im[a] += ti;
                     var nc = wc * wlen_c - ws * wlen_s;
                     ws = wc * wlen_s + ws * wlen_c;
                     wc = nc;

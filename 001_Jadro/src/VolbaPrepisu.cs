@@ -34,7 +34,7 @@ public static class VolbaPrepisu
     public static (KdePrepsat Kde, string Duvod) Rozhodni(
         PrepisDiktatu volba, StavPocitace s)
     {
-        var (kde, duvod) = (volba, s) switch
+        return (volba, s) switch
         {
             (PrepisDiktatu.VPocitaci, _) when s.ModelPripraven
                 => (KdePrepsat.Pocitac, "nastaveno v počítači"),
@@ -48,7 +48,6 @@ public static class VolbaPrepisu
 
             _ => (KdePrepsat.Pocitac, "automaticky"),
         };
-        return (kde, duvod);
     }
 
     /// <summary>Má se model stáhnout do počítače?</summary>
