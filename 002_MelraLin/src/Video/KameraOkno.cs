@@ -1,12 +1,10 @@
 using Windows.Graphics.Imaging;
-using Windows.Media;
 using Windows.Media.Capture;
 using Windows.Media.Capture.Frames;
 using Windows.Media.MediaProperties;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Windows;
 using System.Windows.Media.Imaging;
-using System.Windows.Shapes;
 using MelraLin.Jadro;
 using Ellipse = System.Windows.Shapes.Ellipse;
 using Point = System.Windows.Point;

@@ -19,7 +19,7 @@ internal static class ObrazovkaVidea
         ref Guid iid, [MarshalAs(UnmanagedType.Interface)] out IDXGIFactory1 f);
 
     /// <summary>Seznam pro nabídku: klíč pro uložení, jméno ke zobrazení a obrazovka.</summary>
-    public static List<(string Id, string Popis, Screen Jine)> Seznam()
+    public static List<(string Id, string Popis, Screen Obrazovka)> Seznam()
     {
         return Screen.AllScreens
             .OrderByDescending(s => s.Primary).ThenBy(s => s.Bounds.Left).ThenBy(s => s.Bounds.Top)
@@ -68,13 +68,13 @@ internal static class ObrazovkaVidea
     /// </summary>
     public static int? Vystup(string jmeno)
     {
-        IDXGIFactory1? továrna = null;
+        IDXGIFactory1? tovarna = null;
         IDXGIAdapter? karta = null;
         try
         {
             var iid = typeof(IDXGIFactory1).GUID;
-            if (CreateDXGIFactory1(ref iid, out továrna) != 0) return null;
-            if (továrna.EnumAdapters(0, out karta) != 0) return null;
+            if (CreateDXGIFactory1(ref iid, out tovarna) != 0) return null;
+            if (tovarna.EnumAdapters(0, out karta) != 0) return null;
             for (uint i = 0; karta.EnumOutputs(i, out var vystup) == 0; i++)
             {
                 try
@@ -90,7 +90,7 @@ internal static class ObrazovkaVidea
         finally
         {
             if (karta != null) Marshal.ReleaseComObject(karta);
-            if (továrna != null) Marshal.ReleaseComObject(továrna);
+            if (tovarna != null) Marshal.ReleaseComObject(tovarna);
         }
         return null;
     }

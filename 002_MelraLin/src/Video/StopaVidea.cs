@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO.Pipes;
-using System.Runtime.InteropServices;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using MelraLin.Jadro;
@@ -24,13 +23,13 @@ internal sealed class StopaVidea : IDisposable
     private readonly NamedPipeServerStream roura;
     private readonly Thread zapisovac;
     private readonly VyberKanalu kanal = new();
-    private readonly SrovnaniHodin srovnani = new(48000);
+    private readonly SrovnaniHodin srovnani = new(F);
     private readonly System.Threading.Timer pumpa;
     private readonly Stopwatch hodiny;
     private readonly CancellationTokenSource zrus = new();
     private WasapiCapture? cap;
     private long zapsano;
-    private long ve_fronte;   // tolik bajtů je zarovnaných a čeká na zápis do roury
+    private long veFronte;   // tolik bajtů je zarovnaných a čeká na zápis do roury
     private volatile bool konec;
     private const int F = 48000;
     public string Zarizeni { get; private set; } = "žádné";
@@ -122,7 +121,7 @@ internal sealed class StopaVidea : IDisposable
     private void Zapis(float[] v, int od, int pocet)
     {
         try { Zivy()?.Invoke(pocitac ? 1 : 0, posun + zapsano, F, v, od, pocet); } catch { }
-        if (Interlocked.Read(ref ve_fronte) > 5760000L)
+        if (Interlocked.Read(ref veFronte) > 5760000L)
         {
             zapsano += pocet;
             return;
@@ -135,7 +134,7 @@ internal sealed class StopaVidea : IDisposable
             bajty[2 * i + 1] = (byte)(s >> 8);
         }
         zapsano += pocet;
-        Interlocked.Add(ref ve_fronte, bajty.Length);
+        Interlocked.Add(ref veFronte, bajty.Length);
         fronta.Add(bajty);
     }
 
@@ -148,7 +147,7 @@ internal sealed class StopaVidea : IDisposable
             foreach (var kus in fronta.GetConsumingEnumerable())
             {
                 roura.Write(kus, 0, kus.Length);
-                Interlocked.Add(ref ve_fronte, -kus.Length);
+                Interlocked.Add(ref veFronte, -kus.Length);
             }
         }
         catch (Exception e) when (!konec)

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
-using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using MelraLin.Jadro;
@@ -180,7 +178,7 @@ internal static class CisteniZvuku {
         try { df = DeepFilter.Cesta(); }
         catch (Exception ex) { Uloziste.Zapis("čištění: deep-filter nejde rozbalit: " + ex.Message); }
         var info = new List<string>();
-        var jeden = new List<StopaCisteni>();
+        var znejici = new List<StopaCisteni>();
         int c = 0;
         foreach (var z in stopy) {
             ct.ThrowIfCancellationRequested();
@@ -200,14 +198,14 @@ internal static class CisteniZvuku {
             }
             var zisk = PrikazyCisteni.Predzesileni(r.Rms);
             info.Add($"{Path.GetFileName(z)}: předzesílení {20 * Math.Log10(zisk):+0.0;-0.0} dB");
-            jeden.Add(new StopaCisteni {
+            znejici.Add(new StopaCisteni {
                 Zdroj = z, Jmeno = t, Surova = raw, Zisk = zisk,
                 N = r.N, SurovaDb = CisteniStran.Db(r.Rms, 1.0),
             });
         }
-        if (jeden.Count == 0) throw new CisteniNejde("všechny stopy mlčí");
-        var m = jeden.FirstOrDefault(x => x.Mic);
-        var sys = jeden.FirstOrDefault(x => x.Sys);
+        if (znejici.Count == 0) throw new CisteniNejde("všechny stopy mlčí");
+        var m = znejici.FirstOrDefault(x => x.Mic);
+        var sys = znejici.FirstOrDefault(x => x.Sys);
         (int o, float zp)? zpozdeniRepro = null;
         long ozvenaN = 0;
         if (m is not null && sys is not null) {
@@ -219,8 +217,8 @@ internal static class CisteniZvuku {
             if (CisteniStran.Srovnat(usek, ozvenaN)) {
                 refSys = Path.Combine(prac, sys.Jmeno + "-srovnany.wav");
                 CisteniStran.Narovnej(sys.Surova, refSys, usek, ozvenaN, ct);
-                info.Add($"ozvěna ujíždí {usek.Zpozdeni(0) * 1000 / (double)Sr:0.0} -> " +
-                    $"{usek.Zpozdeni(ozvenaN) * 1000 / (double)Sr:0.0} ms ({usek.NaPrimce}/{usek.Useku} úseků), zvuk počítače pro AEC srovnán");
+                info.Add($"ozvěna ujíždí {usek.Zpozdeni(0) * 1000 / Sr:0.0} -> " +
+                    $"{usek.Zpozdeni(ozvenaN) * 1000 / Sr:0.0} ms ({usek.NaPrimce}/{usek.Useku} úseků), zvuk počítače pro AEC srovnán");
             }
             var dm8 = Ozvena.Decimuj(m.Surova, ct);
             var ds8 = Ozvena.Decimuj(sys.Surova, ct);
@@ -249,7 +247,7 @@ internal static class CisteniZvuku {
             info.Add("AEC " + (zapnute.Count > 0 ? string.Join(" + ", zapnute) : "nic"));
         }
         var bezDf = df is null;
-        foreach (var s in jeden) {
+        foreach (var s in znejici) {
             ct.ThrowIfCancellationRequested();
             s.Filtr = Odsum(s, s.Aec is not null ? ozvenaN : s.N, s.Aec is not null, 35,
                 "hlavni", df, ffmpeg, prac, ct);
@@ -258,14 +256,14 @@ internal static class CisteniZvuku {
         }
         // Prah řeči ze zvuku počítače; u mikrofonu se ztráta řeči měří jen v oknech, kde zvuk počítače mlčí
         var prah = sys is not null ? CisteniStran.PrahReci(sys.SurovaDb) : null;
-        foreach (var s in jeden) {
-            Func<int, bool>? maska = s.Mic && sys is not null && prah is { } ps0
-                ? r => r < sys.SurovaDb.Length && sys.SurovaDb[r] < ps0 - 10
+        foreach (var s in znejici) {
+            Func<int, bool>? maska = s.Mic && sys is not null && prah is { } prahSys
+                ? r => r < sys.SurovaDb.Length && sys.SurovaDb[r] < prahSys - 10
                 : null;
             Func<string, double> ztrata = f =>
-                CisteniStran.ZtracenaRec(CisteniStran.DbSouboru(f, 4800, 1.0, ct), s.SurovaDb, maska).Item1;
+                CisteniStran.ZtracenaRec(CisteniStran.DbSouboru(f, 4800, 1.0, ct), s.SurovaDb, maska).cast;
             var verze = new Dictionary<int, string>();
-            var pak = CisteniStran.Pojistka(s.Strana, ztrata(s.Filtr), s.Aec is not null, df is not null,
+            var hlaskaPojistky = CisteniStran.Pojistka(s.Strana, ztrata(s.Filtr), s.Aec is not null, df is not null,
                 utlum => {
                     var vysledna = Odsum(s, s.N, false, utlum, "p" + utlum, df, ffmpeg, prac, ct);
                     verze[utlum] = vysledna;
@@ -277,16 +275,16 @@ internal static class CisteniZvuku {
                 },
                 // Nepoužitá verze se smaže
                 utlum => { try { File.Delete(verze[utlum]); } catch { } });
-            if (pak is not null) info.Add(pak);
+            if (hlaskaPojistky is not null) info.Add(hlaskaPojistky);
         }
-        foreach (var s in jeden) { try { File.Delete(s.Surova); } catch { } }
-        var srovnano = CisteniStran.SrovnejStrany(jeden.Select(s => CisteniStran.DbSouboru(s.Filtr, 12000, 1.0, ct)).ToList());
+        foreach (var s in znejici) { try { File.Delete(s.Surova); } catch { } }
+        var srovnano = CisteniStran.SrovnejStrany(znejici.Select(s => CisteniStran.DbSouboru(s.Filtr, 12000, 1.0, ct)).ToList());
         float[]? presak = null;
         if (m is not null && sys is not null) {
             if (CisteniStran.JeReproduktor(zpozdeniRepro)) {
                 var (odecet, popis) = CisteniStran.PresakDoMikrofonu(
-                    CisteniStran.DbSouboru(m.Filtr, 480, srovnano[jeden.IndexOf(m)], ct),
-                    CisteniStran.DbSouboru(sys.Filtr, 480, srovnano[jeden.IndexOf(sys)], ct));
+                    CisteniStran.DbSouboru(m.Filtr, 480, srovnano[znejici.IndexOf(m)], ct),
+                    CisteniStran.DbSouboru(sys.Filtr, 480, srovnano[znejici.IndexOf(sys)], ct));
                 presak = odecet;
                 info.Add(popis);
             } else {
@@ -294,8 +292,8 @@ internal static class CisteniZvuku {
             }
         }
         var mereni = new List<string>();
-        for (int k = 0; k < jeden.Count; k++) {
-            var s = jeden[k];
+        for (int k = 0; k < znejici.Count; k++) {
+            var s = znejici[k];
             var odecist = s == m ? presak : null;
             if (srovnano[k] == 1f && odecist is null) {
                 mereni.Add(s.Filtr);
@@ -308,12 +306,12 @@ internal static class CisteniZvuku {
                 mereni.Add(smes);
             }
         }
-        var m4a = Spust(ffmpeg, PrikazyCisteni.Mereni(mereni, bezDf, false), ct, TimeSpan.FromMinutes(60));
-        var hl = m4a.exitCode == 0 ? PrikazyCisteni.PrectiHlasitost(m4a.stderr) : null;
+        var vysledekMereni = Spust(ffmpeg, PrikazyCisteni.Mereni(mereni, bezDf, false), ct, TimeSpan.FromMinutes(60));
+        var hl = vysledekMereni.exitCode == 0 ? PrikazyCisteni.PrectiHlasitost(vysledekMereni.stderr) : null;
         if (hl is null) Uloziste.Zapis("čištění: měření hlasitosti se nepovedlo, srovnává se dynamicky");
-        var chyba4 = Spust(ffmpeg, PrikazyCisteni.Vystup(mereni, bezDf, hl, vystupM4a, false), ct, TimeSpan.FromMinutes(60));
-        if (chyba4.exitCode != 0 || !File.Exists(vystupM4a) || new FileInfo(vystupM4a).Length < 1000)
-            throw new CisteniNejde("směs: " + Ffmpeg.Zkrat(chyba4.stderr));
+        var vysledekSmesi = Spust(ffmpeg, PrikazyCisteni.Vystup(mereni, bezDf, hl, vystupM4a, false), ct, TimeSpan.FromMinutes(60));
+        if (vysledekSmesi.exitCode != 0 || !File.Exists(vystupM4a) || new FileInfo(vystupM4a).Length < 1000)
+            throw new CisteniNejde("směs: " + Ffmpeg.Zkrat(vysledekSmesi.stderr));
         var sekund = PrikazyCisteni.Delka(Spust(ffmpeg,
             ["-hide_banner", "-nostdin", "-i", vystupM4a], ct, TimeSpan.FromMinutes(1)).stderr) ?? 0;
         if (hl is not null) info.Add($"hlasitost před srovnáním {hl.I:0.0} LUFS");
@@ -326,10 +324,10 @@ internal static class CisteniZvuku {
             string? df, string ffmpeg, string prac, CancellationToken ct) {
         var zdroj = zAec ? a.Aec! : a.Surova;
         var meritko = zAec ? 1.0 : a.Zisk;
-        var zeTisiku = CisteniStran.MeritkoDF(CisteniStran.Zmer(zdroj, 4800, n, ct), meritko);
+        var meritkoDf = CisteniStran.MeritkoDF(CisteniStran.Zmer(zdroj, 4800, n, ct), meritko);
         var vDf = Path.Combine(prac, a.Jmeno + "-" + verze + "-df.wav");
-        if (df is not null && utlum > 0) DeepFilterKusy(df, zdroj, n, zeTisiku, vDf, prac, a.Jmeno + "-" + verze, utlum, ct);
-        else Prepis16(zdroj, vDf, zeTisiku, 0, n, ct);
+        if (df is not null && utlum > 0) DeepFilterKusy(df, zdroj, n, meritkoDf, vDf, prac, a.Jmeno + "-" + verze, utlum, ct);
+        else Prepis16(zdroj, vDf, meritkoDf, 0, n, ct);
         var vystup = Path.Combine(prac, a.Jmeno + "-" + verze + "-filtr.wav");
         var (ex, err) = Spust(ffmpeg, PrikazyCisteni.Filtry(vDf, vystup, df is null && utlum > 0), ct, TimeSpan.FromMinutes(60));
         try { File.Delete(vDf); } catch { }
@@ -402,19 +400,19 @@ internal static class CisteniZvuku {
         using var w = new WaveFileWriter(vystup, new WaveFormat(Sr, 16, 1));
         foreach (var k in kusy) {
             var outPath = Path.Combine(ven, $"{jmeno}-{k.I:0000}.wav");
-            long zapsat = 0, jadroZapis = k.JadroOd - k.Od, jadroDelka = k.JadroDo - k.JadroOd;
+            long zapsat = 0, posunJadra = k.JadroOd - k.Od, jadroDelka = k.JadroDo - k.JadroOd;
             using (var r = new WaveFileReader(outPath)) {
                 var p = r.ToSampleProvider();
                 if (p.WaveFormat.SampleRate != Sr || p.WaveFormat.Channels != 1)
                     throw new CisteniNejde($"deep-filter vrátil {p.WaveFormat}");
                 var buf = new float[Sr / 10];
-                long prochazen = 0;
+                long precteno = 0;
                 int cteno;
                 while (zapsat < jadroDelka && (cteno = Cti(p, buf)) > 0) {
-                    int zacatek = (int)Math.Clamp(jadroZapis - prochazen, 0, cteno);
+                    int zacatek = (int)Math.Clamp(posunJadra - precteno, 0, cteno);
                     int konec = (int)Math.Min(cteno, zacatek + (jadroDelka - zapsat));
                     if (konec > zacatek) { w.WriteSamples(buf, zacatek, konec - zacatek); zapsat += konec - zacatek; }
-                    prochazen += cteno;
+                    precteno += cteno;
                 }
             }
             if (zapsat < jadroDelka) {

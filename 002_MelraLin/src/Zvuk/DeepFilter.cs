@@ -8,7 +8,7 @@ namespace MelraLin.Zvuk;
 /// Přibalený deep-filter.
 ///
 /// Je v assembly jako <c>deep-filter.exe.br</c> a při prvním použití se rozbalí do
-/// <c>%LocalAppData%\AveLista\deepfilter\deep-filter-&lt;hash&gt;.exe</c>.
+/// <c>%LocalAppData%\MelraLin\deepfilter\deep-filter-&lt;hash&gt;.exe</c>.
 /// </summary>
 internal static class DeepFilter
 {
@@ -47,9 +47,9 @@ internal static class DeepFilter
                 Uloziste.Zapis($"čištění: deep-filter rozbalen ({new FileInfo(misto).Length / 1_048_576} MB) -> {misto}");
 
                 // Starší verze se smažou; soubor, který je zrovna zamčený, se přeskočí.
-                foreach (string jeste in Directory.GetFiles(slozka, "deep-filter-*.exe"))
-                    if (!string.Equals(jeste, misto, StringComparison.OrdinalIgnoreCase))
-                        try { File.Delete(jeste); } catch { }
+                foreach (string starsi in Directory.GetFiles(slozka, "deep-filter-*.exe"))
+                    if (!string.Equals(starsi, misto, StringComparison.OrdinalIgnoreCase))
+                        try { File.Delete(starsi); } catch { }
             }
             return cesta = misto;
         }

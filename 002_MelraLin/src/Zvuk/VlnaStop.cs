@@ -31,11 +31,11 @@ namespace MelraLin.Zvuk
             try
             {
                 using var r = new AudioFileReader(soubor);
-                int kanaly = Math.Max(1, r.WaveFormat.Channels), vzorky = r.WaveFormat.SampleRate;
+                int kanaly = Math.Max(1, r.WaveFormat.Channels), frekvence = r.WaveFormat.SampleRate;
                 // Stopa může přesáhnout soubor (na konci dojede nahrávání dřív než zvuk)
-                var sbirac = new VlnaMluvci.Rms((long)(Math.Max(delka, r.TotalTime.TotalSeconds) * vzorky));
-                var blok = new float[vzorky * kanaly]; // sekunda zvuku
-                var jeden = new float[blok.Length / kanaly];
+                var sbirac = new VlnaMluvci.Rms((long)(Math.Max(delka, r.TotalTime.TotalSeconds) * frekvence));
+                var blok = new float[frekvence * kanaly]; // sekunda zvuku
+                var mono = new float[blok.Length / kanaly];
                 int cteno;
                 while ((cteno = r.Read(blok, 0, blok.Length)) > 0)
                 {
@@ -44,9 +44,9 @@ namespace MelraLin.Zvuk
                     {
                         float soucet = 0;
                         for (int k = 0; k < kanaly; k++) soucet += blok[i * kanaly + k];
-                        jeden[i] = soucet / kanaly;
+                        mono[i] = soucet / kanaly;
                     }
-                    sbirac.Pridej(jeden.AsSpan(0, delkaBloku));
+                    sbirac.Pridej(mono.AsSpan(0, delkaBloku));
                 }
                 return sbirac.Hodnoty();
             }
