@@ -119,9 +119,9 @@ public static class ZvukVidea
                 return NaServer.Preskocit;
             var zvuk = Hotovy(video);
             if (zvuk == null) return MaBytCisteno(video) ? NaServer.Vycistit : NaServer.Preskocit;
-            var zacl = SouborServer(video);
-            var o = File.Exists(zacl) ? File.ReadAllText(zacl).Trim() : "";
-            if (o == "hotovo" && File.GetLastWriteTimeUtc(zacl) >= File.GetLastWriteTimeUtc(zvuk))
+            var znacka = SouborServer(video);
+            var o = File.Exists(znacka) ? File.ReadAllText(znacka).Trim() : "";
+            if (o == "hotovo" && File.GetLastWriteTimeUtc(znacka) >= File.GetLastWriteTimeUtc(zvuk))
                 return NaServer.Preskocit;
             // Novější zvuk než poslední odeslání se posílá znovu.
             return (o == "hotovo" ? 0 : int.TryParse(o, out var p) ? p : 0) >= MaxPokusuServer

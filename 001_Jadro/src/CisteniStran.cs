@@ -25,28 +25,28 @@ public static class CisteniStran
 
     /// <summary>Zpětná detekce má smysl, jen když je to opravdu vlastní hlas, ne průnik reproduktoru.</summary>
     public static bool VlastniHlasZpet((int vz, float kor) z) =>
-        z.kor >= 0.06f && z.vz >= VlastniHlasMinZpozdeni;
+        z.kor >= Ozvena.PrahKorelace && z.vz >= VlastniHlasMinZpozdeni;
 
     /// <summary>Průnik reproduktoru: silná korelace se zpožděním kratším než jeden ramec.</summary>
-    public static bool JeReproduktor((int vz, float kor)? z) => z is { } a && a.kor >= 0.06f && a.vz < Ramec;
+    public static bool JeReproduktor((int vz, float kor)? z) => z is { } a && a.kor >= Ozvena.PrahKorelace && a.vz < Ramec;
 
     /// <summary>
     /// Zpoždění mezi mikrofonem a systémovou stopou (obě 8 kHz) po úsecích <paramref name="usekS"/> sekund.
     /// Poslední úsek se bere, jen když má aspoň polovinu délky.
     /// </summary>
-    public static List<(long n, int vz, float kor)> ZpozdeniPoUsecich(float[] mic8, float[] sys8, int usekS = 60)
+    public static List<(long n, int vz, float kor)> ZpozdeniPoUsecich(float[] mic8, float[] sys8, int usekS = UsekUjizdeniS)
     {
-        var výstup = new List<(long, int, float)>();
-        int úsek = usekS * 8_000;
-        int délka = Math.Min(mic8.Length, sys8.Length);
-        for (int při = 0; při + úsek / 2 <= délka; při += úsek)
+        var vystup = new List<(long, int, float)>();
+        int usek = usekS * 8_000;
+        int delka = Math.Min(mic8.Length, sys8.Length);
+        for (int od = 0; od + usek / 2 <= delka; od += usek)
         {
-            int n = Math.Min(úsek, délka - při);
-            (int vz, float kor) z = Ozvena.Zpozdeni(mic8.AsSpan(při, n).ToArray(), sys8.AsSpan(při, n).ToArray(), n);
+            int n = Math.Min(usek, delka - od);
+            (int vz, float kor) z = Ozvena.Zpozdeni(mic8.AsSpan(od, n).ToArray(), sys8.AsSpan(od, n).ToArray(), n);
             // Čas úseku je jeho střed ve vzorcích 48 kHz.
-            výstup.Add(((při + n / 2L) * (Sr / 8000), z.vz, z.kor));
+            vystup.Add(((od + n / 2L) * (Sr / 8000), z.vz, z.kor));
         }
-        return výstup;
+        return vystup;
     }
 
     /// <summary>
@@ -54,23 +54,23 @@ public static class CisteniStran
     /// bez načtení celé stopy do paměti.
     /// </summary>
     public static List<(long n, int vz, float kor)> ZpozdeniPoUsecichSouboru(
-        string mic48, string sys48, CancellationToken ct = default, int usekS = 60)
+        string mic48, string sys48, CancellationToken ct = default, int usekS = UsekUjizdeniS)
     {
-        var výstup = new List<(long, int, float)>();
+        var vystup = new List<(long, int, float)>();
         using var r1 = new WaveFileReader(mic48);
         using var r2 = new WaveFileReader(sys48);
         var m = r1.ToSampleProvider();
         var l = r2.ToSampleProvider();
-        int úsek = usekS * 8_000;
+        int usek = usekS * 8_000;
         var b1 = new float[Ramec];
         var b2 = new float[Ramec];
         long od = 0;
         while (true)
         {
             ct.ThrowIfCancellationRequested();
-            var m8 = new List<float>(úsek);
-            var l8 = new List<float>(úsek);
-            while (m8.Count < úsek)
+            var m8 = new List<float>(usek);
+            var l8 = new List<float>(usek);
+            while (m8.Count < usek)
             {
                 int na = Cti(m, b1, Ramec);
                 int ns = Cti(l, b2, Ramec);
@@ -86,13 +86,13 @@ public static class CisteniStran
                 if (n < Ramec) break;
             }
             // Zpoždění jen z úseků aspoň poloviční délky; kratší ocas na konci se zahodí.
-            if (m8.Count < úsek / 2) break;
+            if (m8.Count < usek / 2) break;
             (int vz, float kor) z = Ozvena.Zpozdeni(m8.ToArray(), l8.ToArray(), m8.Count);
-            výstup.Add((od + m8.Count / 2L * 6, z.vz, z.kor));
+            vystup.Add((od + m8.Count / 2L * 6, z.vz, z.kor));
             od += (long)m8.Count * 6;
-            if (m8.Count < úsek) break;
+            if (m8.Count < usek) break;
         }
-        return výstup;
+        return vystup;
     }
 
     /// <summary>Přímka zpoždění v čase: <c>D0 + Sklon * t</c> (ve vzorcích 48 kHz).</summary>
@@ -111,22 +111,22 @@ public static class CisteniStran
     /// </summary>
     public static Ujizdeni? Primka(IReadOnlyList<(long n, int vz, float kor)> useky)
     {
-        var k = useky.Where(u => u.kor >= 0.06f).ToList();
+        var k = useky.Where(u => u.kor >= Ozvena.PrahKorelace).ToList();
         if (k.Count < 5) return null;
         const double tol = TolerancePrimkyMs * Sr / 1000;
-        List<(long n, int vz, float kor)> nejlepší = new();
+        List<(long n, int vz, float kor)> nejlepsi = new();
         for (int i = 0; i < k.Count; i++)
             for (int j = i + 1; j < k.Count; j++)
             {
                 double s1 = (double)(k[j].vz - k[i].vz) / (k[j].n - k[i].n);
                 var shoda = k.Where(u => Math.Abs(u.vz - (k[i].vz + s1 * (u.n - k[i].n))) <= tol).ToList();
-                if (shoda.Count > nejlepší.Count) nejlepší = shoda;
+                if (shoda.Count > nejlepsi.Count) nejlepsi = shoda;
             }
-        if (nejlepší.Count < Math.Max(5, 0.6 * k.Count) || nejlepší.Count < 0.3 * useky.Count) return null;
-        double pp = nejlepší.Average(u => (double)u.n), pv = nejlepší.Average(u => (double)u.vz);
-        double pv2 = nejlepší.Sum(u => (u.n - pp) * (u.n - pp));
-        double sklon = pv2 > 0 ? nejlepší.Sum(u => (double)(u.n - pp) * (u.vz - pv)) / pv2 : 0;
-        return new Ujizdeni(pv - sklon * pp, sklon, useky.Count, nejlepší.Count);
+        if (nejlepsi.Count < Math.Max(5, 0.6 * k.Count) || nejlepsi.Count < 0.3 * useky.Count) return null;
+        double pp = nejlepsi.Average(u => (double)u.n), pv = nejlepsi.Average(u => (double)u.vz);
+        double pv2 = nejlepsi.Sum(u => (u.n - pp) * (u.n - pp));
+        double sklon = pv2 > 0 ? nejlepsi.Sum(u => (double)(u.n - pp) * (u.vz - pv)) / pv2 : 0;
+        return new Ujizdeni(pv - sklon * pp, sklon, useky.Count, nejlepsi.Count);
     }
 
     /// <summary>Vyplatí se narovnávat, když se zpoždění za <paramref name="n"/> vzorků změní aspoň o <see cref="MinUjizdeniMs"/>.</summary>
@@ -270,8 +270,8 @@ public static class CisteniStran
     public static float MeritkoDF(Ramce r, double zisk = 1.0)
     {
         if (r.Rms.Length == 0) return (float)zisk;
-        var jmenovatel = r.Rms.Select(x => x * zisk).OrderBy(x => x).ToArray();
-        var chvosty = jmenovatel.Skip((int)(jmenovatel.Length * 0.7)).ToArray();
+        var serazene = r.Rms.Select(x => x * zisk).OrderBy(x => x).ToArray();
+        var chvosty = serazene.Skip((int)(serazene.Length * 0.7)).ToArray();
         double cil = Math.Sqrt(chvosty.Sum(x => x * x) / chvosty.Length);
         if (cil < 1e-7) return (float)zisk;
         var spici = r.Spicky.Select(x => x * zisk).OrderBy(x => x).ToArray();
@@ -291,7 +291,7 @@ public static class CisteniStran
     /// Podíl ramců řeči (podle surové stopy a masky), v nichž čistá stopa klesla o víc než 10 dB
     /// pod medián poklesu, a počet posuzovaných ramců.
     /// </summary>
-    public static (double cast, int rameky) ZtracenaRec(double[] cisteDb, double[] surovaDb, Func<int, bool>? maska = null)
+    public static (double cast, int ramcu) ZtracenaRec(double[] cisteDb, double[] surovaDb, Func<int, bool>? maska = null)
     {
         var prah = PrahReci(surovaDb);
         if (prah is not { } p) return (0, 0);
@@ -313,13 +313,13 @@ public static class CisteniStran
     {
         if (ztrata <= PojistkaPrah) return null;
         var hlaska = new List<string> { $"{strana} ztratil {ztrata * 100:0} % řeči" };
-        foreach (var (kam, pct) in new[] { ("bez AEC", 35), ("mírný deep-filter", 12), ("bez deep-filter", 0) })
+        foreach (var (krok, pct) in new[] { ("bez AEC", 35), ("mírný deep-filter", 12), ("bez deep-filter", 0) })
         {
             if (pct == 35 && !aecBezela) continue;
             if (pct == 12 && !maDeepFilter) continue;
             double t = zkus(pct);
-            if (t < ztrata - 0.03) { prijmi(pct); ztrata = t; hlaska.Add($"{kam} → {t * 100:0} %"); }
-            else { zahod(pct); hlaska.Add($"{kam} nepomohlo ({t * 100:0} %)"); }
+            if (t < ztrata - 0.03) { prijmi(pct); ztrata = t; hlaska.Add($"{krok} → {t * 100:0} %"); }
+            else { zahod(pct); hlaska.Add($"{krok} nepomohlo ({t * 100:0} %)"); }
             if (ztrata <= PojistkaPrah) break;
         }
         return "pojistka: " + string.Join(", ", hlaska);
@@ -333,16 +333,16 @@ public static class CisteniStran
     {
         var jednickove = Enumerable.Repeat(1f, db250.Count).ToArray();
         if (db250.Count != 2) return jednickove;
-        double?[] bile = new double?[2];
+        double?[] hlasy = new double?[2];
         for (int i = 0; i < 2; i++)
         {
             var s = db250[i].OrderBy(x => x).ToArray();
             if (s.Length == 0) return jednickove;
             double prah = s[(int)((s.Length - 1) * 0.95)] - 15;
             var hlas = s.Where(x => x > prah && x > -70).ToArray();
-            bile[i] = hlas.Length >= 40 ? hlas[hlas.Length / 2] : null;
+            hlasy[i] = hlas.Length >= 40 ? hlas[hlas.Length / 2] : null;
         }
-        if (bile[0] is not { } a || bile[1] is not { } b) return jednickove;
+        if (hlasy[0] is not { } a || hlasy[1] is not { } b) return jednickove;
         double cil = Math.Max(a, b);
         return new[] { (float)Math.Pow(10, Math.Min(10, cil - a) / 20), (float)Math.Pow(10, Math.Min(10, cil - b) / 20) };
     }
@@ -367,16 +367,16 @@ public static class CisteniStran
         double slaba = dole - (klient + prisp);
         if (slaba >= 25) return (null, $"reproduktor, přesah malý ({slaba:0} dB pod hlasem)");
         var tlum = new float[N];
-        double zleva = 1, cas = 1 - Math.Exp(-1.0 / 3);
+        double obalka = 1, cas = 1 - Math.Exp(-1.0 / 3);
         for (int i = 0; i < N; i++)
         {
             double cil = s[i] > prahS - 10
                 ? ( (m[i] - (s[i] + prisp)) >= 9 ? 1.0
                   : (m[i] - (s[i] + prisp)) <= 3 ? 0.05
                   : Math.Pow(10, (-26 + ((m[i] - (s[i] + prisp)) - 3) / 6 * 26) / 20) )
-                : (m[i] > dole - 20 ? 1.0 : zleva);
-            zleva = cil > zleva ? cil : zleva + (cil - zleva) * cas;
-            tlum[i] = (float)zleva;
+                : (m[i] > dole - 20 ? 1.0 : obalka);
+            obalka = cil > obalka ? cil : obalka + (cil - obalka) * cas;
+            tlum[i] = (float)obalka;
         }
         double ztlum = tlum.Count(x => x < 0.5) / 100.0;
         return (tlum, $"reproduktor (klient v mikrofonu jen {slaba:0} dB pod hlasem), mikrofon ztlumen {ztlum:0} s");

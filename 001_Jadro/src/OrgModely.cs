@@ -96,7 +96,7 @@ public static class ParsovaniOrg
             string rola = k.TryGetProperty("ja", out var j) && j.ValueKind == JsonValueKind.Object
                 ? S(j, "role")
                 : "";
-            var o2 = new List<OrgPolozka>();
+            var organizace = new List<OrgPolozka>();
             if (k.TryGetProperty("organizace", out var n) && n.ValueKind == JsonValueKind.Array)
             {
                 foreach (JsonElement p in n.EnumerateArray())
@@ -104,22 +104,22 @@ public static class ParsovaniOrg
                     string id = S(p, "id");
                     if (id.Length > 0)
                     {
-                        o2.Add(new OrgPolozka(id, S(p, "nazev"), S(p, "role"), S(p, "plan")));
+                        organizace.Add(new OrgPolozka(id, S(p, "nazev"), S(p, "role"), S(p, "plan")));
                     }
                 }
             }
             bool s = j.ValueKind == JsonValueKind.Object
-                && j.TryGetProperty("sdilet_s_adminy", out var d2) && d2.ValueKind == JsonValueKind.True;
+                && j.TryGetProperty("sdilet_s_adminy", out var sdilet) && sdilet.ValueKind == JsonValueKind.True;
             string m = S(k, "mcp");
-            var stav = new StavOrg(S(o, "id"), S(o, "nazev"), rola.Length > 0 ? rola : null, o2, s,
+            var stav = new StavOrg(S(o, "id"), S(o, "nazev"), rola.Length > 0 ? rola : null, organizace, s,
                 m.Length > 0 && m.StartsWith("https://") ? m : null, AutoNahravani.Politika(S(o, "auto_nahravani")));
             if (stav.Id.Length == 0)
             {
                 return null;
             }
-            if (o2.Count == 0)
+            if (organizace.Count == 0)
             {
-                o2.Add(new OrgPolozka(stav.Id, stav.Nazev, rola, S(o, "plan")));
+                organizace.Add(new OrgPolozka(stav.Id, stav.Nazev, rola, S(o, "plan")));
             }
             return stav;
         }

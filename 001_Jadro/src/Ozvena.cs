@@ -151,9 +151,9 @@ public static class Ozvena
     var fft = new Fft(N);
     var cilProud = new Proud(cil, gCil, 0, n);
     var refProud = new Proud(reference, gRef, posun, n);
-    var de = new double[N]; var de2 = new double[N];
-    cilProud.Dalsi(N / 2, de, N / 2);
-    refProud.Dalsi(N / 2, de2, N / 2);
+    var ramecCil = new double[N]; var ramecRef = new double[N];
+    cilProud.Dalsi(N / 2, ramecCil, N / 2);
+    refProud.Dalsi(N / 2, ramecRef, N / 2);
     var yCilR = new double[Sloty * P]; var yCilI = new double[Sloty * P];
     var yRefR = new double[Sloty * P]; var yRefI = new double[Sloty * P];
     var fr = new double[N]; var fi = new double[N];
@@ -260,25 +260,25 @@ public static class Ozvena
         var kam = (int)(t * H - zaklad);
         for (int i = 0; i < N; i++) { suma[kam + i] += bufer[i]; nrm[kam + i] += wincache[i] * wincache[i]; }
       }
-      var staleZaklady = dily.Keys.Where(idDil => idDil < 2 * id + 1).ToList();
-      foreach (var idDil in staleZaklady) dily.Remove(idDil);
+      var stareDily = dily.Keys.Where(idDil => idDil < 2 * id + 1).ToList();
+      foreach (var idDil in stareDily) dily.Remove(idDil);
       ct.ThrowIfCancellationRequested();
     }
 
-    long pololitu = 0;
+    long dalsiBlok = 0;
     for (long r = 0; r < T; r++)
     {
-      var jtd = Slot(r);
-      Spektrum(de, yCilR, yCilI, jtd);
-      Spektrum(de2, yRefR, yRefI, jtd);
-      Array.Copy(de, H, de, 0, N - H);
-      Array.Clear(de, N - H, H);
-      cilProud.Dalsi(H, de, N - H);
-      Array.Copy(de2, H, de2, 0, N - H);
-      Array.Clear(de2, N - H, H);
-      refProud.Dalsi(H, de2, N - H);
+      var slotR = Slot(r);
+      Spektrum(ramecCil, yCilR, yCilI, slotR);
+      Spektrum(ramecRef, yRefR, yRefI, slotR);
+      Array.Copy(ramecCil, H, ramecCil, 0, N - H);
+      Array.Clear(ramecCil, N - H, H);
+      cilProud.Dalsi(H, ramecCil, N - H);
+      Array.Copy(ramecRef, H, ramecRef, 0, N - H);
+      Array.Clear(ramecRef, N - H, H);
+      refProud.Dalsi(H, ramecRef, N - H);
       double nr = 0;
-      for (int k = 0; k < P; k++) nr += yRefR[jtd + k] * yRefR[jtd + k] + yRefI[jtd + k] * yRefI[jtd + k];
+      for (int k = 0; k < P; k++) nr += yRefR[slotR + k] * yRefR[slotR + k] + yRefI[slotR + k] * yRefI[slotR + k];
       if (nr > 1e-6)
       {
         long id = r / PulBlok;
@@ -289,7 +289,7 @@ public static class Ozvena
           var bx = Slot(r - x);
           for (int z = x; z < K && r - z >= 0; z++)
             KonjNasobPricti(yRefR, yRefI, bx, yRefR, yRefI, Slot(r - z), dil.Gr, dil.Gi, idx[x, z] * P, P);
-          KonjNasobPricti(yRefR, yRefI, bx, yCilR, yCilI, jtd, dil.Cr, dil.Ci, x * P, P);
+          KonjNasobPricti(yRefR, yRefI, bx, yCilR, yCilI, slotR, dil.Cr, dil.Ci, x * P, P);
         }
       }
       if ((r + 1) % PulBlok == 0)
@@ -298,14 +298,14 @@ public static class Ozvena
         if (id >= 2 && id % 2 == 0)
         {
           ZpracujBlok((id - 2) / 2);
-          pololitu = (id - 2) / 2 + 1;
+          dalsiBlok = (id - 2) / 2 + 1;
         }
       }
       if ((r & 1023) == 0) ct.ThrowIfCancellationRequested();
     }
-    for (; pololitu * Blok < T; pololitu++)
+    for (; dalsiBlok * Blok < T; dalsiBlok++)
     {
-      ZpracujBlok(pololitu);
+      ZpracujBlok(dalsiBlok);
     }
     Vypust(zaklad + Akum);
     while (vypsano < n)                  // doplnění ticha do plné délky

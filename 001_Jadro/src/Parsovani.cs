@@ -6,7 +6,7 @@ namespace MelraLin.Jadro;
 /// protože to je to, co se musí dát ověřit bez Windows i bez sítě.</summary>
 public static class Parsovani
 {
-    /// <summary>Text čitelné odpovědi měřáku: z {"text":"..."} vyzvedne text. Bez něj null.</summary>
+    /// <summary>Text odpovědi serveru na diktát: z {"text":"..."} vyzvedne text. Bez něj null.</summary>
     public static string? Diktat(string json)
     {
         try
@@ -194,7 +194,7 @@ public static class Parsovani
             foreach (var n in doc.RootElement.EnumerateArray())
             {
                 if (n.ValueKind != JsonValueKind.Object) continue;
-                var provedeni = new NahravkaServer
+                var nahravka = new NahravkaServer
                 {
                     Id = Retezec(n, "id") ?? "",
                     Nazev = Retezec(n, "nazev") ?? "",
@@ -212,10 +212,10 @@ public static class Parsovani
                     Predbezne = n.TryGetProperty("predbezne", out var pb) && pb.ValueKind == JsonValueKind.True,
                     PredbeznyPrepis = n.TryGetProperty("predbezny_prepis", out var pp) && pp.ValueKind == JsonValueKind.True,
                 };
-                if (provedeni.Id.Length == 0) continue;
+                if (nahravka.Id.Length == 0) continue;
                 // shrnutí je {nazev, shrnuti, s_kym, klicove_body, namitky, dalsi_kroky}
                 if (n.TryGetProperty("shrnuti", out var s) && s.ValueKind == JsonValueKind.Object)
-                    provedeni.Shrnuti = new Shrnuti
+                    nahravka.Shrnuti = new Shrnuti
                     {
                         Nazev = Retezec(s, "nazev") ?? "",
                         Text = Retezec(s, "shrnuti") ?? "",
@@ -225,11 +225,11 @@ public static class Parsovani
                         DalsiKroky = Pole(s, "dalsi_kroky"),
                     };
                 // bez názvu se vezme název ze shrnutí, jinak podle druhu
-                if (provedeni.Nazev.Length == 0)
-                    provedeni.Nazev = provedeni.Shrnuti?.Nazev is { Length: > 0 } nz
+                if (nahravka.Nazev.Length == 0)
+                    nahravka.Nazev = nahravka.Shrnuti?.Nazev is { Length: > 0 } nz
                         ? nz
-                        : provedeni.Druh == "video" ? "Video" : "Schůzka";
-                kusy.Add(provedeni);
+                        : nahravka.Druh == "video" ? "Video" : "Schůzka";
+                kusy.Add(nahravka);
             }
         }
 

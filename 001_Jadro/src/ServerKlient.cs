@@ -43,7 +43,7 @@ public sealed class ServerKlient : IServerOdesilani
         return r;
     }
 
-    public async Task<(HttpStatusCode? Status, string Tělo)> PostJson(
+    public async Task<(HttpStatusCode? Status, string Telo)> PostJson(
         string cesta, object? telo, TimeSpan? limit = null, CancellationToken ct = default)
     {
         var r = Dotaz(HttpMethod.Post, cesta);
@@ -135,7 +135,7 @@ public sealed class ServerKlient : IServerOdesilani
     /// <paramref name="limit"/> (<c>CancelAfter</c>) je strop celého dotazu;
     /// překročení se hlásí stejně jako nedostupná síť: (null, "").
     /// </summary>
-    private async Task<(HttpStatusCode? Status, string Tělo)> Posli(
+    private async Task<(HttpStatusCode? Status, string Telo)> Posli(
         HttpRequestMessage r, TimeSpan limit, CancellationToken ct)
     {
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -187,7 +187,7 @@ public sealed class ServerKlient : IServerOdesilani
         return (v, v == VysledekVolani.Ok ? Parsovani.Kdo(t) : null);
     }
 
-    public async Task<(string? Jmeno, string? Jazyk)?> Ja(CancellationToken ct = default)
+    public async Task<(string? Jmeno, string? Projekt)?> Ja(CancellationToken ct = default)
     {
         var (k, t) = await Posli(Dotaz(HttpMethod.Get, "api/ja"), TimeSpan.FromSeconds(15), ct);
         PredplatneZJa(k, t);
@@ -215,7 +215,7 @@ public sealed class ServerKlient : IServerOdesilani
         }
 
         var ja = await Ja(ct);
-        if (ja is { } o && o.Jazyk != "fnc")
+        if (ja is { } o && o.Projekt != "fnc")
         {
             var r = Dotaz(HttpMethod.Post, "api/projekt/nazev/" +
                                      Uri.EscapeDataString(o.Jmeno) + "/" +
@@ -348,13 +348,13 @@ public sealed class ServerKlient : IServerOdesilani
 
     /// <summary>Stopy schůzky na serveru: status (0 = nedostupný), příznak
     /// ze serveru a seznam stop.</summary>
-    public async Task<(int Status, bool Nosi, List<string> Stopy)> StopySchuzky(
+    public async Task<(int Status, bool Chce, List<string> Stopy)> StopySchuzky(
         string id, CancellationToken ct = default)
     {
         var (k, t) = await Posli(Dotaz(HttpMethod.Get,
             $"api/nahravka/{Uri.EscapeDataString(id)}/stopy"), TimeSpan.FromSeconds(30), ct);
-        var (nosi, stopy) = k == HttpStatusCode.OK ? SuroveStopy.Precti(t) : (false, []);
-        return ((int?)k ?? 0, nosi, stopy);
+        var (chce, stopy) = k == HttpStatusCode.OK ? SuroveStopy.Precti(t) : (false, []);
+        return ((int?)k ?? 0, chce, stopy);
     }
 
     /// <summary>Surová stopa schůzky na server; vrací status (0 = nedostupný).</summary>
